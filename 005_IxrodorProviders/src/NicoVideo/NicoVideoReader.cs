@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text;
+using System.Net.Sockets;
+using System.Xml.Serialization;
+using Ixrodor.Providers.NicoVideo.DataModel;
+using System.IO;
+using System.Threading;
+using System.Linq;
+using Thread = System.Threading.Thread;
+
+namespace Ixrodor.Providers.NicoVideo {
+	/// <summary>
+	/// Reads one channel's comments on a background thread and queues them until GetNewCommentsImpl
+	/// drains the queue.
+	/// </summary>
+	internal class NicoVideoReader : ArticleReaderBase {
+		static readonly string[] NICOVIDEO_LINE_SPLITTER = new[] { "\r\n", "\n", "\r" };
+		static readonly DateTime UnixTimeOrigin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+		readonly ArticleDesc desc;
+		readonly Thread thread;
+		
+		long maxCommentId;
+		int readCount;
+
+		public NicoVideoReader(ArticleDesc desc) {
+			this.desc = desc;
+
+			thread = new Thread(UndertakeRead);
+			thread.Start();
+		}
+
+		protected override void DisposeImpl() {
+			// Interrupting wakes the thread from a sleep; a blocking Receive is not woken by this.
+			thread.Interrupt();
+		}
+
+		readonly ConcurrentQueue<Chat> stream = new ConcurrentQueue<Chat>();
+
+		void UndertakeRead() {
+			Thread.CurrentThread.IsBackground = true;
+
+			string threadId;
+			string address;
+			int port;
+
+			using (var client = new WebClient()) {
+				client.Encoding = Encoding.UTF8;
+				client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+				client.Headers.Add("User-Agent", "NicoNicoCommentary");
+				client.Headers.Add("Host", "jk.nicovideo.jp");
+				client.Headers.Add("Cache-Control", "no-cache");
+
+				// The reply is "key=value&..." parsed case-insensitively; a missing key throws on
+				// this thread, so no comments are ever read.
+				var parameters = client.UploadString("http://jk.nicovideo.jp/api/v2_app/getflv", "v=" + desc.BoardName).Split(new[] { '&' }).Select(kv => kv.Split(new[] { '=' })).ToDictionary(kv => kv[0], kv => kv[1], StringComparer.OrdinalIgnoreCase);
+				threadId = parameters["thread_id"];
+				address = parameters["ms"];
+				port = Int32.Parse(parameters["ms_port"]);
+			}
+
+			try {
+				while (!Disposed) {
+					using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
+						try {
+							socket.Connect(address, port);
+						}
+						catch (Exception) {
+							// After a failed connect, waits 15 seconds before retrying so the
+							// server is not hammered.
+							Thread.Sleep(TimeSpan.FromSeconds(15));
+							continue;
+						}
+
+						// res_from of -10 asks for the latest ten comments as backlog on
+						// connecting.
+						var query = String.Format(@"<thread thread=""{0}"" version=""20061206"" res_from=""-10"" />", threadId);
+
+						socket.Send(Encoding.UTF8.GetBytes(query));
+						// The server expects each XML request to end with a NUL byte.
+						socket.Send(new byte[1]);
+
+						var data = new byte[2048];
+						var ser = new XmlSerializer(typeof(Chat));
+
+						while (!Disposed && socket.Connected) {
+							var dataLength = socket.Receive(data);
+							if (dataLength == 0) break;
+							// Byte 1 is checked against 'c' so only "<chat" packets are parsed;
+							// other packets are skipped.
+							if (data[1] != 0x63) continue;
+							// Assumes one whole chat element per Receive of at most 2048 bytes; a
+							// parse failure ends the read loop via the outer catch.
+							var chat = (Chat)ser.Deserialize(new MemoryStream(data, 0, dataLength, false));
+							stream.Enqueue(chat);
+						}
+
+						try {
+							socket.Shutdown(SocketShutdown.Both);
+							socket.Disconnect(false);
+						}
+						catch { }
+						try {
+							socket.Close();
+						}
+						catch { }
+					}
+				}
+			}
+			catch (Exception) {
+			}
+		}
+
+		TimeSpan ClockDiff = TimeSpan.Zero;
+
+		public override void Reset() {
+			maxCommentId = 0;
+		}
+
+		public override void GetNewCommentsImpl<T>(CommentArchiveHandler<T> handler, T state) {
+
+			var archive = new CommentArchive();
+
+			try {
+				foreach (var packet in stream.Flush()) {
+					var comment = new Comment(
+						++readCount,
+						UnixTimeOrigin.AddSeconds(packet.Date),
+						packet.Body.Split(NICOVIDEO_LINE_SPLITTER, StringSplitOptions.None),
+						new[] { packet.UserId, packet.Mail },
+						CommentType.MAILBOX | CommentType.VOLATILE,
+						null);
+					// Records the last packet's number, not the largest one seen.
+					maxCommentId = packet.No;
+					archive.Add(comment);
+				}
+			}
+			catch (Exception ex) {
+				try {
+					handler(archive, ex, state);
+				}
+				catch (Exception) { }
+				return;
+			}
+
+			handler(archive, null, state);
+		}
+	}
+}
