@@ -9,6 +9,7 @@ using System.Net.Cache;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
+using Ixrodor.Net;
 
 namespace Ixrodor.Providers
 {
@@ -121,6 +122,71 @@ namespace Ixrodor.Providers
         }
         handler (items.ToArray (), serverTime, error);
       }, null);
+    }
+
+    /// <summary>
+    /// Reads a thread saved as .dat lines, the format DatRecorder writes.
+    /// </summary>
+    protected override ArticleReader CreateArticleReaderImpl (Stream stream)
+    {
+      return new StreamArticleReader (stream, Encoding);
+    }
+
+    /// <summary>
+    /// Its first GetNewComments returns every line of the stream, numbered from 1; later ones
+    /// return nothing new until Reset.
+    /// </summary>
+    sealed class StreamArticleReader : ArticleReader
+    {
+      private readonly Stream stream;
+      private readonly Encoding encoding;
+      private readonly List<Comment> comments = new List<Comment> ();
+      private bool loaded;
+      private int readCount;
+
+      public StreamArticleReader (Stream stream, Encoding encoding)
+      {
+        this.stream = stream;
+        this.encoding = encoding;
+      }
+
+      protected override void DisposeImpl ()
+      {
+        stream.Dispose ();
+      }
+
+      public override void Reset ()
+      {
+        readCount = 0;
+      }
+
+      public override void GetNewComments<T> (CommentArchiveHandler<T> handler, T state)
+      {
+        var archive = new CommentArchive ();
+        try
+        {
+          if (!loaded)
+          {
+            var reader = new StreamReader (stream, encoding);
+            string line;
+            for (var number = 1; (line = reader.ReadLine ()) != null; number++)
+            {
+              var comment = NichannelUtil.ParseCommentLine (archive.RequestTime, number, line, CommentType.LocalStream, false, false);
+              if (comment != null)
+                comments.Add (comment);
+            }
+            loaded = true;
+          }
+        }
+        catch (Exception ex)
+        {
+          handler (null, ex, state);
+          return;
+        }
+        archive.AddRange (comments.Skip (readCount));
+        readCount = comments.Count;
+        handler (archive, null, state);
+      }
     }
 
     protected virtual bool IsProperArticleOfMenu (ArticleInfo ai)

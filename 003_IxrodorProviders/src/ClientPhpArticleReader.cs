@@ -8,6 +8,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Ixrodor.Net;
 
 namespace Ixrodor.Providers
 {
@@ -159,11 +160,11 @@ namespace Ixrodor.Providers
                 threadTimestampStr
               };
 
-              ctype |= CommentType.MachiBbs;
+              ctype |= CommentType.WebServer;
               // On the first fetch every comment is flagged as old, separating backlog from new
               // posts.
               if (readCount == 0)
-                ctype |= CommentType.OldThisBoard2chPost;
+                ctype |= CommentType.FirstRetrieve;
 
               var comment = new Comment(
                 numberc,

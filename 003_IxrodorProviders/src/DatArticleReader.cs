@@ -5,9 +5,9 @@ using System.IO;
 using System.Net;
 using System.Text;
 
-using Lanmevan.Chronos;
 
 using Ixrodor.Providers;
+using Ixrodor.Net;
 
 namespace Ixrodor.Providers
 {
@@ -161,7 +161,7 @@ namespace Ixrodor.Providers
         }
         protected virtual Comment ParseComment(DateTime responseUtcTime, int number, string entry, bool incremental)
         {
-            return NichannelUtil.ParseCommentLine(responseUtcTime, number, entry, CommentType.OnlineArticle, incremental, false);
+            return NichannelUtil.ParseCommentLine(responseUtcTime, number, entry, CommentType.WebServer, incremental, false);
         }
 
         protected abstract void RetrieveData<T>(int skipCount, HttpWebResponseHandler<T> handler, T state);

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Net;
-using Selrilor.NetUtils;
 
 namespace Ixrodor.Providers
 {
@@ -126,7 +125,7 @@ namespace Ixrodor.Providers
 
         protected virtual Comment ParseComment(DateTime responseUtcTime, int number, string entry, bool incremental)
         {
-            return NichannelUtil.ParseCommentLine(responseUtcTime, number, entry, CommentType.Archive, incremental: incremental);
+            return NichannelUtil.ParseCommentLine(responseUtcTime, number, entry, CommentType.WebServer, incremental: incremental, shitaraba: false);
         }
     }
 }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Web;
 
-using Lanmevan.Chronos;
 
 namespace Ixrodor.Providers
 {

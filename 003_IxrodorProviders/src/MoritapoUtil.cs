@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Web;
+using Ixrodor.Net;
 
 namespace Ixrodor.Providers
 {

@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 
-using Lanmevan.Chronos;
 
 namespace Ixrodor.Providers
 {
@@ -174,7 +173,7 @@ namespace Ixrodor.Providers
             CommentType type = CheckCommentType(number, fields[0], fields[1], fields[2], shitaraba);
             type |= sourceType;
             if (!incremental)
-                type |= CommentType.ReadAll;
+                type |= CommentType.FirstRetrieve;
 
             DateTime? time;
             string hash;
@@ -269,25 +268,25 @@ namespace Ixrodor.Providers
             switch (attr)
             {
                 // Marker lines the board writes when a thread is full or a post is removed;
-                // ReadAll is included on these paths.
+                // FirstRetrieve is included on these paths.
                 case "Over 1000 Thread":
                 case "Over 5000 Thread":
-                    return CommentType.SizeOver | CommentType.ReadAll;
+                    return CommentType.EndOfArticle | CommentType.FirstRetrieve;
 
                 case "あぼーん":
                 case "＜削除＞":
                     // When shitaraba is set, number 1000 is treated as the closing post.
                     if (shitaraba && number == 1000)
-                        return CommentType.ClosedThread | CommentType.ReadAll;
-                    return CommentType.Corrupted | CommentType.ReadAll;
+                        return CommentType.EndOfArticle | CommentType.FirstRetrieve;
+                    return CommentType.Deleted | CommentType.FirstRetrieve;
 
                 default:
                     if (shitaraba && number == 1000)
-                        return CommentType.ClosedThread;
+                        return CommentType.EndOfArticle;
                     break;
             }
 
-            return CommentType.FlagNone;
+            return CommentType.Written;
         }
 
         public static MatchCollection MatchAnchors(string text)

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using Ixrodor.Net;
 
 namespace Ixrodor.Providers
 {
@@ -281,7 +282,7 @@ namespace Ixrodor.Providers
                         // Rebuilds a "name<>mail<>date<>body<>title" line so the shared line
                         // parser can be reused; the title goes only on post 1.
                         var cs = p.from + "<>" + p.mail + "<>" + p.datetime + "<>" + p.body + "<>" + (p.number == 1 ? p.title : "");
-                        var comment = NichannelUtil.ParseCommentLine(serverTime, p.number, cs, CommentType.MachiBbs, false, false);
+                        var comment = NichannelUtil.ParseCommentLine(serverTime, p.number, cs, CommentType.WebServer, false, false);
                         comments.Add(comment);
 
                         // readCount tracks the highest number seen, not the count, so gaps in

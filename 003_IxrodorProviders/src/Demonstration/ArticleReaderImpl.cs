@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Threading;
 using Ixrodor;
-using Chronos;
-using GrowArray = Ixrodor.PinableArray<Ixrodor.Comment>;
-using PostResult=Ixrodor.Service.PostResult;
 
 namespace Ixrodor.Providers.Demonstration
 {
@@ -88,7 +85,7 @@ namespace Ixrodor.Providers.Demonstration
 					var data = new string[] { now.ToString() };
 
 					// これで、コメントが完成。
-					var comment = new Comment(++number, now, body, data, CommentType.Valid, null);
+					var comment = new Comment(++number, now, body, data, CommentType.Written, null);
 
 					// 取得待ちのキューに追加。
 					lock (queue)

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using Chronos;
-using NetRelayUtil=Ixrodor.Relays.NetRelayUtil;
-using HttpClientUtil=Ixrodor.HttpClientUtil;
 using Ixrodor;
 using System.ComponentModel.Composition;
 
@@ -52,7 +49,7 @@ namespace Ixrodor.Providers.Demonstration
 
 		protected override CommentType CheckCommentTypeImpl(int number, string[] body, string[] data)
 		{
-			return CommentType.Valid;
+			return CommentType.Written;
 		}
 
 		protected override CommentContents ExtractCommectContentsImpl(ArticleKey articleKey, Comment comment)

@@ -1,13 +1,9 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Text;
-using Chronos;
-using NetRelayUtil=Ixrodor.Relays.NetRelayUtil;
-using HttpClientUtil=Ixrodor.HttpClientUtil;
 using Ixrodor;
 using Ixrodor.Providers.LiveRacing;
 using System.ComponentModel.Composition;
-using GrowArray = Ixrodor.PinableArray<Ixrodor.Comment>;
 
 namespace Ixrodor.Providers.Jikkyo
 {

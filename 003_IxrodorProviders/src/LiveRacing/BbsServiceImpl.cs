@@ -1,7 +1,4 @@
 using System;
-using Chronos;
-using NetRelayUtil=Ixrodor.Relays.NetRelayUtil;
-using HttpClientUtil=Ixrodor.HttpClientUtil;
 using Ixrodor;
 using Ixrodor.Providers.Nichannel;
 using System.ComponentModel.Composition;

@@ -4,7 +4,6 @@ using System.Text;
 using AngleSharp.Dom.Events;
 using AngleSharp.Html;
 using AngleSharp.Html.Dom;
-using v = Version.MaybeVersion<Version.ModuleClosure>;
 using Ixrodor.Http;
 
 namespace Ixrodor.Providers.Nichannel

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using Ixrodor;
 using Ixrodor.Http;
+using Ixrodor.Net;
 
 namespace Ixrodor.Providers.Nichannel
 {

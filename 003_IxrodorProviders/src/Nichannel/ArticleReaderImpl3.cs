@@ -16,9 +16,9 @@ using System.Text.Json.Nodes;
 using AngleSharp.Html.Parser;
 using System.Text.Json;
 using AngleSharp.Dom;
-using v = Version.MaybeVersion<Version.ModuleClosure>;
 using Ixrodor.Http;
 using AngleSharp.Common;
+using Ixrodor.Net;
 
 namespace Ixrodor.Providers.Nichannel
 {
@@ -133,7 +133,7 @@ namespace Ixrodor.Providers.Nichannel
 			var key = $"{board}/{dat}";
 			// Looks up the exact thread first, then the board; boards loaded from the menu only
 			// have board entries.
-			var subdomain = BbsProviderImpl.SubdomainTable.GetOrDefault(key) ?? BbsProviderImpl.SubdomainTable.GetOrDefault(board);
+			var subdomain = BbsProviderImpl.SubdomainTable.GetOrDefault(key, null) ?? BbsProviderImpl.SubdomainTable.GetOrDefault(board, null);
 			if (subdomain == null) {
 				// subdomain を決定する処理に失敗した場合迷ってる時間がないので kindness にせずにエラーにする。
 				handler.Invoke(null, new System.IO.IOException("Subdomain can't be determined: " + key), state);

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
-using NetRelayUtil=Ixrodor.Relays.NetRelayUtil;
-using HttpClientUtil=Ixrodor.HttpClientUtil;
 using System.ComponentModel.Composition;
 using System.Text;
 

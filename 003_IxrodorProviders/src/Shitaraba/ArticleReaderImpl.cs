@@ -70,7 +70,7 @@ namespace Ixrodor.Providers.Shitaraba {
 
 			entry = entry.Substring(sep + 2);
 
-			return NichannelUtil.ParseCommentLine(responseUtcTime, number, entry, CommentType.BOF, incremental, true);
+			return NichannelUtil.ParseCommentLine(responseUtcTime, number, entry, CommentType.WebServer, incremental, true);
 
 		}
 

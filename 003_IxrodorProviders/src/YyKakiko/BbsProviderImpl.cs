@@ -29,7 +29,7 @@ namespace Ixrodor.Providers.YyKakiko
 			get { return "yyかきこ"; }
 		}
 
-		public override System.Text.Encoding Encoding
+		public override System.Text.Encoding BbsMenuEncoding
 		{
 			get { return System.Text.Encoding.GetEncoding("Shift_JIS"); }
 		}

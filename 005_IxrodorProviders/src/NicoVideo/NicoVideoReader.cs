@@ -130,7 +130,7 @@ namespace Ixrodor.Providers.NicoVideo {
 						UnixTimeOrigin.AddSeconds(packet.Date),
 						packet.Body.Split(NICOVIDEO_LINE_SPLITTER, StringSplitOptions.None),
 						new[] { packet.UserId, packet.Mail },
-						CommentType.MAILBOX | CommentType.VOLATILE,
+						CommentType.Written,
 						null);
 					// Records the last packet's number, not the largest one seen.
 					maxCommentId = packet.No;

@@ -89,11 +89,19 @@ namespace Ixrodor.Providers.NicoVideo {
 			return new NicoVideoReader(desc);
 		}
 
+		protected override ArticleReader CreateArticleReaderImpl(Stream stream) {
+			throw new NotSupportedException();
+		}
+
+		protected override PostingSession CreatePostingSessionImpl(ArticleDesc desc, string author, string mailto, string[] body) {
+			return null;
+		}
+
 		/// <summary>
-		/// Every comment is treated as mailbox-bearing and volatile, whatever its contents.
+		/// Every comment is treated as written, whatever its contents.
 		/// </summary>
 		protected override CommentType CheckCommentTypeImpl(int number, string[] body, string[] data) {
-			return CommentType.MAILBOX | CommentType.VOLATILE;
+			return CommentType.Written;
 		}
 
 		protected override CommentContents ExtractCommectContentsImpl(ArticleKey articleKey, Comment comment) {
