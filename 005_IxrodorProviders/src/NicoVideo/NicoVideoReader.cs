@@ -91,9 +91,11 @@ namespace Ixrodor.Providers.NicoVideo {
 							// Byte 1 is checked against 'c' so only "<chat" packets are parsed;
 							// other packets are skipped.
 							if (data[1] != 0x63) continue;
-							// Assumes one whole chat element per Receive of at most 2048 bytes; a
+							// Assumes one whole chat element per Receive of at most 2048 bytes; the
+							// NUL that ends it is left out, since the deserializer rejects it. A
 							// parse failure ends the read loop via the outer catch.
-							var chat = (Chat)ser.Deserialize(new MemoryStream(data, 0, dataLength, false));
+							var end = Array.IndexOf<byte>(data, 0, 0, dataLength);
+							var chat = (Chat)ser.Deserialize(new MemoryStream(data, 0, end < 0 ? dataLength : end, false));
 							stream.Enqueue(chat);
 						}
 
