@@ -222,12 +222,13 @@ namespace Ixrodor.Providers
       if (!string.IsNullOrEmpty (hash))
         hash = string.Format (" ID:{0}", hash);
       // Returns name-with-trip, mail (empty when null) and the time with an optional " ID:"
-      // suffix, in that order.
+      // suffix, in that order. The UTC time is written in the boards' UTC+9, the reverse of
+      // NichannelUtil.ParseTimestamp.
       return new[]
       {
         string.Format ("{0}{1}", author, trip),
         mail ?? "",
-        string.Format ("{0}{1}", time.ToInvariantString ("yyyy/MM/dd HH:mm:ss.FFF"), hash),
+        string.Format ("{0}{1}", time.AddHours (9).ToInvariantString ("yyyy/MM/dd HH:mm:ss.FFF"), hash),
       };
     }
 

@@ -117,9 +117,8 @@ namespace Ixrodor.Providers
             // 投稿日時
             if (contents.Time != null)
             {
-                // Local time is written, matching the board format; this is the reverse of
-                // ParseTimestamp's -9h conversion only when the machine runs at UTC+9.
-                DateTime timestamp = contents.Time.Value.ToLocalTime();
+                // The boards' UTC+9 is written, the reverse of ParseTimestamp's -9h conversion.
+                DateTime timestamp = contents.Time.Value.AddHours(9);
                 string sDate = timestamp.ToInvariantString("yyyy/MM/dd");
                 string sTime = timestamp.ToInvariantString("HH:mm:ss.ff");
                 string sDOW = timestamp.ToString("ddd", ja_JP);
