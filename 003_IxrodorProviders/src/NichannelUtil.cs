@@ -94,6 +94,7 @@ namespace Ixrodor.Providers
 
             if (name.Length > 0) name += " ";
             name += body.Substring(pos);
+            name = HttpUtility.HtmlDecode(name);
         }
 
         private static void ParseAttributeField(string field, out DateTime? time, out string hash, out string beid)
@@ -253,7 +254,7 @@ namespace Ixrodor.Providers
             if (convertTitle)
                 title = GetUserFriendlyTitle(title);
 
-            return new CommentContents(comment, name, repl, trip, comment.Data[1], hash, beid, time, title);
+            return new CommentContents(comment, name, repl, trip, HttpUtility.HtmlDecode(comment.Data[1]), hash, beid, time, title);
         }
 
         private static string HtmlDecodeForCapturedText(Group g)

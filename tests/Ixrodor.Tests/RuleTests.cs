@@ -145,6 +145,8 @@ namespace Ixrodor.Tests
 
             var named = NichannelUtil.ExtractCommentContents(new Comment(1, response, new[] { "" }, new[] { "名無し </b>(ﾜｯﾁｮｲ 12ab)<b> さん", "", "" }, CommentType.Written));
             Assert.Equal(("名無し さん", "(ﾜｯﾁｮｲ 12ab)", ""), (named.Author, named.Repl, named.Trip));
+            var tripped = NichannelUtil.ExtractCommentContents(new Comment(2, response, new[] { "" }, new[] { "なな&amp;し </b>◆Trip.1 <b>", "sage&amp;age", "" }, CommentType.Written));
+            Assert.Equal(("なな&し", "◆Trip.1", "sage&age"), (tripped.Author, tripped.Trip, tripped.Mail));
 
             Assert.Equal(new[] { "1", "3-5", "7--1" }, NichannelUtil.MatchAnchorRange("&gt;&gt;1 と >>3-5 と ＞＞7- と >>9-8").Select(r => r.ToString()));
             Assert.Equal("スレタイ", NichannelUtil.GetUserFriendlyTitle("スレタイ [無断転載禁止]©2ch.net "));
