@@ -300,7 +300,9 @@ namespace Ixrodor.Providers
         }
         public static IEnumerable<CommentRange> MatchAnchorRange(string text)
         {
-            foreach (Match m in reAnchor.Matches(text))
+            // Each pointer of an anchor such as ">>1,4-" or ">>1>>3" gives its own range.
+            foreach (Match a in reAnchor.Matches(text))
+            foreach (Match m in rePointer.Matches(a.Value))
             {
                 Group grp0 = m.Groups["n0"];
                 Group grp1 = m.Groups["n1"];

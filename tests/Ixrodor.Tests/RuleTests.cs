@@ -149,6 +149,7 @@ namespace Ixrodor.Tests
             Assert.Equal(("なな&し", "◆Trip.1", "sage&age"), (tripped.Author, tripped.Trip, tripped.Mail));
 
             Assert.Equal(new[] { "1", "3-5", "7--1" }, NichannelUtil.MatchAnchorRange("&gt;&gt;1 と >>3-5 と ＞＞7- と >>9-8").Select(r => r.ToString()));
+            Assert.Equal(new[] { "1", "3", "1", "3" }, NichannelUtil.MatchAnchorRange(">>1,3 と >>1>>3").Select(r => r.ToString()));
             Assert.Equal("スレタイ", NichannelUtil.GetUserFriendlyTitle("スレタイ [無断転載禁止]©2ch.net "));
         }
 
