@@ -125,11 +125,11 @@ namespace Ixrodor.Providers
     }
 
     /// <summary>
-    /// Reads a thread saved as .dat lines, the format DatRecorder writes.
+    /// Reads a thread saved as .dat lines, the format DatRecorder writes, in its Shift_JIS.
     /// </summary>
     protected override ArticleReader CreateArticleReaderImpl (Stream stream)
     {
-      return new StreamArticleReader (stream, Encoding);
+      return new StreamArticleReader (stream, Encoding.GetEncoding ("Shift_JIS"));
     }
 
     /// <summary>

@@ -262,7 +262,7 @@ namespace Ixrodor.Tests
         [Fact]
         public void RecorderWritesTheThreadAndThenOnlyNewComments()
         {
-            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000006", Site.Utf8, Site.Line("名無し", "一", "録画スレ"), Site.Line("名無し", "二"));
+            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000006", Site.Utf8, Site.Line("なな &amp; し", "一", "録画スレ"), Site.Line("名無し", "二"));
             var article = Site.Article("http://viper.2ch.sc/test/read.cgi/news4vip/1765000006/");
             article.Title = "録画スレ";
             using var reader = article.CreateReader();
@@ -275,8 +275,12 @@ namespace Ixrodor.Tests
                 var lines = File.ReadAllLines(file, Site.ShiftJis);
                 Assert.Equal(2, lines.Length);
                 Assert.EndsWith("<>録画スレ", lines[0]);
-                var back = NichannelUtil.ParseCommentLine(DateTime.UtcNow, 1, lines[0], CommentType.LocalStream, true, false);
-                Assert.Equal((read[0].Time, read[0].Body[0]), (back.Time, back.Body[0]));
+                using (var back = article.Service.CreateArticleReader(File.OpenRead(file)))
+                {
+                    var comments = back.GetNewComments();
+                    Assert.Equal(read.Select(c => (c.Time, c.Body[0])), comments.Select(c => (c.Time, c.Body[0])));
+                    Assert.Equal("なな & し", article.Service.ExtractCommectContents(article.Key, comments[0]).Author);
+                }
 
                 File.AppendAllText(dat, Site.Line("名無し", "三"));
                 reader.GetNewComments();
