@@ -201,6 +201,16 @@ namespace Ixrodor.Tests
         public void BoardMenuRethrowsTheHandlersError()
         {
             Assert.Throws<WebException>(() => Site.Provider("super2ch").CreateBoardMenu());
+            var channels = Site.Path("jk.nicovideo.jp/api/v2_app/getchannels");
+            File.Move(channels, channels + ".away");
+            try
+            {
+                Assert.True(Task.Run(() => Assert.Throws<WebException>(() => Site.Provider("nicovideo").CreateBoardMenu())).Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                File.Move(channels + ".away", channels);
+            }
         }
     }
 }

@@ -28,12 +28,22 @@ namespace Ixrodor.Providers.Nichannel {
 				client.Headers.Add("User-Agent", "NicoNicoCommentary");
 				client.Headers.Add("Host", "jk.nicovideo.jp");
 
-				var result = client.UploadString("http://jk.nicovideo.jp/api/v2_app/getchannels", "area_id=0");
+				Channels channels;
+				// A failed request or an unreadable answer goes to the handler, as the other
+				// providers do.
+				try {
+					var result = client.UploadString("http://jk.nicovideo.jp/api/v2_app/getchannels", "area_id=0");
 
-				var xml = new XmlSerializer(typeof(Channels));
-				// Trailing NUL characters are trimmed because the deserializer rejects them after
-				// the root element.
-				var boards = ((Channels)xml.Deserialize(new StringReader(result.TrimEnd('\0'))))
+					var xml = new XmlSerializer(typeof(Channels));
+					// Trailing NUL characters are trimmed because the deserializer rejects them after
+					// the root element.
+					channels = (Channels)xml.Deserialize(new StringReader(result.TrimEnd('\0')));
+				}
+				catch (Exception ex) {
+					handler(null, ex);
+					return;
+				}
+				var boards = channels
 					.Items.Select(ch => {
 						BoardDesc? desc;
 						ArticleDesc? _ad;
