@@ -96,10 +96,9 @@ namespace Ixrodor.Providers.Demonstration
 			thread.Start();
 		}
 		/// <summary>
-		/// Bodies are split on Environment.NewLine; the multi-line body uses CRLF, which matches it
-		/// on Windows.
+		/// Bodies are split on CRLF, which the multi-line body uses.
 		/// </summary>
-		static private readonly string[] CRLF = {Environment.NewLine};
+		static private readonly string[] CRLF = {"\r\n"};
 
 		protected override void DisposeImpl()
 		{
