@@ -52,7 +52,6 @@ namespace Ixrodor.Net
         }
         catch (Exception ex)
         {
-          result = null;
           error = ex;
         }
         finally
