@@ -93,9 +93,9 @@ namespace Ixrodor {
                 // ranged.
                 int i1 = list.IndexOfKey(n1);
                 // A missing start falls to the first key at or above it. If there is none, the
-                // index is left on the last item.
+                // index is left past the last item, so the range is empty.
                 if (i1 < 0) {
-                    i1 = list.Count - 1; // Not found.
+                    i1 = list.Count; // Not found.
                     for (int i = 0; i < list.Count; ++i) {
                         if (list.Keys[i] >= n1) {
                             i1 = i;

@@ -25,6 +25,7 @@ namespace Ixrodor.Tests
             Assert.Equal(new[] { "c" }, new CommentRange(2, 4).TakeFrom(list));
             Assert.Equal(new[] { "a", null, "c" }, new CommentRange(1, 3).TakeFrom(list, true));
             Assert.Empty(new CommentRange(4, 2).TakeFrom(list));
+            Assert.Empty(new CommentRange(6, 8).TakeFrom(list));
         }
 
         static ArticleInfo Info(string name)
