@@ -164,15 +164,14 @@ namespace Ixrodor.Tests
         [Fact]
         public void NicoVideoChatLinesBecomeComments()
         {
-            var service = Service.ParseUrl("http://nicovideo.jp/jk/jk1/live", out _, out var adesc);
-            var article = service.GetArticle(adesc.Value);
+            var article = Site.Article("http://nicovideo.jp/jk/jk1/live");
             using var reader = article.CreateReader();
 
             Assert.Equal(new[] { "始まった", "きたー" }, ReadUntil(reader, 2).Select(c => c.Body[0]));
             File.AppendAllText(Site.Path("jk.nicovideo.jp/chat/jk1"), "<chat thread=\"jk1\" no=\"3\" date=\"1765500009\" user_id=\"u3\">わこつ</chat>\n");
             var added = Assert.Single(ReadUntil(reader, 1));
             Assert.Equal("わこつ", added.Body[0]);
-            Assert.Equal("u3", service.ExtractCommectContents(article.Key, added).Author);
+            Assert.Equal("u3", article.Service.ExtractCommectContents(article.Key, added).Author);
         }
 
         [Fact]
@@ -303,9 +302,9 @@ namespace Ixrodor.Tests
                 new CommentContents(new Comment(i + 1, time, new[] { "再生" + (i + 1) }, null, CommentType.Written), null, null, null, time)).ToArray();
             var url = DatService.RegisterDataSet(set, origin, TimeSpan.FromMinutes(1));
 
-            var service = Service.ParseUrl(url.ToString(), out _, out var adesc);
-            Assert.IsType<DatService>(service);
-            using (var reader = service.GetArticle(adesc.Value).CreateReader())
+            var article = Site.Article(url.ToString());
+            Assert.IsType<DatService>(article.Service);
+            using (var reader = article.CreateReader())
             {
                 Assert.Equal("再生1", Assert.Single(reader.GetNewComments()).Body[0]);
                 Thread.Sleep(2000);
