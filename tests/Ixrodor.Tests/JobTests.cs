@@ -329,6 +329,9 @@ namespace Ixrodor.Tests
             bySize.Add("mid", now.AddMinutes(-1));
             bySize.Add("new", now);
             Assert.Equal(new[] { "new", "mid" }, bySize.ToArray());
+            bySize.Add("ancient", now.AddMinutes(-3));
+            bySize.Remove("ancient");
+            Assert.Equal(new[] { "new", "mid" }, bySize.ToArray());
             var byAge = new AgedList(TimeSpan.FromMinutes(1));
             byAge.Add("stale", now.AddMinutes(-5));
             byAge.Add("fresh", now);

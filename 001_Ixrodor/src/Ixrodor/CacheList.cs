@@ -260,12 +260,14 @@ namespace Ixrodor {
         if (node == null) {
           node = new LinkedListNode<CacheEntry>(entry);
         }
-        else {
-          node.Value = entry;
-        }
 
         rwlock.EnterWriteLock(); try {
           if (exists) list.Remove(node);
+          // The entry is replaced under the write lock, so readers never see it half written.
+          node.Value = entry;
+          // Stored before the eviction below, which takes a value older than every entry of a
+          // full list out of dict again.
+          dict[value] = node;
           if (list.Count == 0) {
             list.AddFirst(node);
           }
@@ -288,7 +290,6 @@ namespace Ixrodor {
               deleted = tmp.Value.Value as IDisposable;
             }
           }
-          dict[value] = node;
         }
         finally {
           rwlock.ExitWriteLock();
