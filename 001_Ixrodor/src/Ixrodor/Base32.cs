@@ -29,7 +29,7 @@ namespace Ixrodor {
       return array;
     }
     static int FromBase32HexChar(char ch) {
-      if (ch <= '9') return ch - '0';
+      if ('0' <= ch && ch <= '9') return ch - '0';
       if ('A' <= ch && ch <= 'V') return ch - 'A' + 10;
       if ('a' <= ch && ch <= 'v') return ch - 'a' + 10;
       throw new FormatException();
