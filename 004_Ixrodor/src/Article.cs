@@ -241,14 +241,13 @@ namespace Ixrodor
         }
 
         /// <summary>
-        /// Only the last comment in the batch decides the comment, comDifferent and
-        /// updLastCommentNum flags, yet when raised the events are sent for every comment in the
-        /// batch.
+        /// Every comment in the batch counts: the new-comment events go for the new comments, the
+        /// different-comment events for the stored numbers that came back different.
         /// </summary>
         public bool RegisterComment(IEnumerable<Comment> archive)
         {
-            bool comment = false;
-            bool comDifferent = false;
+            var comment = new List<Comment>();
+            var comDifferent = new List<Comment>();
             bool updLastCommentNum = false;
             bool overflow = false;
             lock (this.comments)
@@ -259,20 +258,17 @@ namespace Ixrodor
                     Comment oldCom;
                     if (this.comments.TryGetValue(number, out oldCom))
                     {
-                        comment = false;
                         // A number already stored with a different comment is kept as the old one;
                         // only the difference is reported.
-                        comDifferent = com != oldCom;
-                        updLastCommentNum = false;
+                        if (com != oldCom) comDifferent.Add(com);
                     }
                     else
                     {
                         this.comments[number] = com;
-                        comment = true;
-                        comDifferent = false;
-                        updLastCommentNum = (number > this.lastCommentNum);
-                        if (updLastCommentNum)
+                        comment.Add(com);
+                        if (number > this.lastCommentNum)
                         {
+                            updLastCommentNum = true;
                             this.lastCommentNum = number;
                         }
                     }
@@ -287,11 +283,11 @@ namespace Ixrodor
             }
             // Events run outside the comments lock so handlers can call GetComments or FindComment
             // without deadlock.
-            if (comment)
+            if (comment.Count > 0)
             {
                 if (this.OnNewCommentArrived != null)
                 {
-                    foreach (var com in archive)
+                    foreach (var com in comment)
                     {
                         this.OnNewCommentArrived(this, com);
                     }
@@ -301,9 +297,9 @@ namespace Ixrodor
                     this.OnUpdatedLastCommentNumber(this);
                 }
             }
-            if (comDifferent && this.OnDifferentCommentArrived != null)
+            if (comDifferent.Count > 0 && this.OnDifferentCommentArrived != null)
             {
-                foreach (var com in archive)
+                foreach (var com in comDifferent)
                 {
                     this.OnDifferentCommentArrived(this, com);
                 }
@@ -312,8 +308,8 @@ namespace Ixrodor
             {
                 SetOverflowed();
             }
-            // True when the last comment in the batch was new or differed from the stored one.
-            return comment | comDifferent;
+            // True when a comment in the batch was new or differed from the stored one.
+            return comment.Count > 0 || comDifferent.Count > 0;
         }
 
         public ArticleReader CreateReader(bool realtime = true)

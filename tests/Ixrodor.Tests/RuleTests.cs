@@ -84,6 +84,11 @@ namespace Ixrodor.Tests
             Assert.Equal(3, article.LastCommentNumber);
             Assert.Equal(1, lastUpdates);
             Assert.False(article.IsTerminated);
+
+            Assert.True(article.RegisterComment(new[] { Written(4, "d"), Written(3, "changed") }));
+            Assert.Equal(new[] { 1, 3, 2, 4 }, arrived);
+            Assert.Equal(new[] { 3, 3 }, different);
+            Assert.Equal(2, lastUpdates);
         }
 
         [Fact]
