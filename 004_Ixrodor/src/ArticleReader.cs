@@ -84,12 +84,21 @@ namespace Ixrodor
             using (var signal = new ManualResetEvent(false))
             using (var t = Task.Factory.StartNew(() =>
             {
-                GetNewComments<int>((result, error_, state) =>
+                try
                 {
-                    archive = result;
-                    error = error_;
+                    GetNewComments<int>((result, error_, state) =>
+                    {
+                        archive = result;
+                        error = error_;
+                        signal.Set();
+                    }, 0);
+                }
+                catch (Exception ex)
+                {
+                    // A fetch that throws before its callback is reported as the callback's error.
+                    error = ex;
                     signal.Set();
-                }, 0);
+                }
             }, TaskCreationOptions.LongRunning))
             {
                 // Waits for the callback signal first, then for the task, so both handles stay

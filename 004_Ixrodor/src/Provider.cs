@@ -42,11 +42,18 @@ namespace Ixrodor {
 
             using (var signal = new ManualResetEvent(false))
             using (var task = Task.Factory.StartNew(delegate {
-                CreateBoardMenuImpl(delegate (BoardInfo[] menu, Exception error) {
-                    result = menu;
-                    ex     = error;
+                try {
+                    CreateBoardMenuImpl(delegate (BoardInfo[] menu, Exception error) {
+                        result = menu;
+                        ex     = error;
+                        signal.Set();
+                    });
+                }
+                catch (Exception error) {
+                    // An implementation that throws before its callback is reported as its error.
+                    ex = error;
                     signal.Set();
-                });
+                }
             }, TaskCreationOptions.LongRunning)) {
                 // Waits for the callback, not just the task, because the implementation may finish
                 // its work and call back on another thread.

@@ -171,11 +171,18 @@ namespace Ixrodor {
 
             using (var signal = new ManualResetEvent(false))
             using (var task = Task.Factory.StartNew(delegate {
-                CreateArticleMenu(desc, delegate (ArticleMenu result, Exception error) {
-                    menu = result;
-                    err  = error;
+                try {
+                    CreateArticleMenu(desc, delegate (ArticleMenu result, Exception error) {
+                        menu = result;
+                        err  = error;
+                        signal.Set();
+                    });
+                }
+                catch (Exception error) {
+                    // An implementation that throws before its callback is reported as its error.
+                    err = error;
                     signal.Set();
-                });
+                }
             }, TaskCreationOptions.LongRunning)) {
                 signal.WaitOne();
                 task.Wait();
@@ -193,12 +200,19 @@ namespace Ixrodor {
 
             using (var signal = new ManualResetEvent(false))
             using (var task = Task.Factory.StartNew(delegate {
-                CreateArticleMenuImpl(desc, delegate (ArticleInfo[] result, DateTime? srvtime, Exception error) {
-                    menu = result;
-                    st   = srvtime;
-                    err  = error;
+                try {
+                    CreateArticleMenuImpl(desc, delegate (ArticleInfo[] result, DateTime? srvtime, Exception error) {
+                        menu = result;
+                        st   = srvtime;
+                        err  = error;
+                        signal.Set();
+                    });
+                }
+                catch (Exception error) {
+                    // An implementation that throws before its callback is reported as its error.
+                    err = error;
                     signal.Set();
-                });
+                }
             }, TaskCreationOptions.LongRunning)) {
                 signal.WaitOne();
                 task.Wait();

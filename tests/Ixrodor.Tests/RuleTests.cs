@@ -203,6 +203,26 @@ namespace Ixrodor.Tests
             Assert.Same(container.Next, container.GetSnapshot(0));
         }
 
+        sealed class ThrowingProvider : Provider
+        {
+            public override string Title { get { return "throws"; } }
+            protected override void CreateBoardMenuImpl(BoardMenuHandler handler) { throw new IOException(); }
+        }
+
+        sealed class ThrowingReader : ArticleReader
+        {
+            protected override void DisposeImpl() { }
+            public override void Reset() { }
+            public override void GetNewComments<T>(CommentArchiveHandler<T> handler, T state) { throw new IOException(); }
+        }
+
+        [Fact]
+        public void BlockingCallsRethrowAnErrorThrownBeforeTheCallback()
+        {
+            Assert.True(Task.Run(() => Assert.Throws<IOException>(() => new ThrowingProvider().CreateBoardMenu())).Wait(TimeSpan.FromSeconds(10)));
+            Assert.True(Task.Run(() => Assert.Throws<IOException>(() => new ThrowingReader().GetNewComments())).Wait(TimeSpan.FromSeconds(10)));
+        }
+
         [Fact]
         public void BoardMenuRethrowsTheHandlersError()
         {
