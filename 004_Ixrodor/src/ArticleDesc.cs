@@ -17,8 +17,8 @@ namespace Ixrodor
             var uri = new System.Uri(url);
             if (uri.AbsolutePath.EndsWith("/"))
             {
-                uri = new System.Uri(string.Format("{0}://{1}{2}{3}",
-                    uri.Scheme, uri.Host,
+                uri = new System.Uri(string.Format("{0}{1}{2}",
+                    uri.GetLeftPart(System.UriPartial.Authority),
                     uri.AbsolutePath.TrimEnd('/'),
                     uri.Query));
             }

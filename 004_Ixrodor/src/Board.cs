@@ -243,8 +243,8 @@ namespace Ixrodor
             }
             else
             {
-                return new System.Uri(string.Format("{0}://{1}{2}/{3}",
-                    uri.Scheme, uri.Host,
+                return new System.Uri(string.Format("{0}{1}/{2}",
+                    uri.GetLeftPart(System.UriPartial.Authority),
                     uri.AbsolutePath,
                     uri.Query));
             }
