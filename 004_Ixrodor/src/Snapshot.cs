@@ -50,9 +50,9 @@ namespace Ixrodor {
                 // The newest snapshot goes first and only the ten newest are kept.
                 list.AddFirst(snapshot);
                 if (list.Count > 10) list.RemoveLast();
+                latest = snapshot;
             }
-            // Latest is set outside the lock, and the event fires after the list update.
-            latest = snapshot;
+            // The event fires after the list update, outside the lock.
 
             if (OnUpdatedLatestSnapshot != null) OnUpdatedLatestSnapshot(container, snapshot);
         }
