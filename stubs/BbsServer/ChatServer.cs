@@ -49,14 +49,14 @@ sealed class ChatServer
                 var count = reResFrom.Match(text).Success ? int.Parse(reResFrom.Match(text).Groups["count"].Value) : 0;
                 var file = Path.Combine(folder, Path.GetFileName(thread));
                 var lines = Lines(file);
-                Send(stream, string.Format(@"<thread resultcode=""0"" thread=""{0}"" last_res=""{1}"" server_time=""{2}""/>",
-                    thread, lines.Length, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
-                foreach (var line in lines.Skip(Math.Max(0, lines.Length - count))) Send(stream, line);
+                Send(stream, lines.Skip(Math.Max(0, lines.Length - count)).Prepend(string.Format(@"<thread resultcode=""0"" thread=""{0}"" last_res=""{1}"" server_time=""{2}""/>",
+                    thread, lines.Length, DateTimeOffset.UtcNow.ToUnixTimeSeconds())));
                 for (var sent = lines.Length; ; Thread.Sleep(200))
                 {
                     if (client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0) return;
                     lines = Lines(file);
-                    for (; sent < lines.Length; sent++) Send(stream, lines[sent]);
+                    Send(stream, lines.Skip(sent));
+                    sent = lines.Length;
                 }
             }
         }
@@ -71,12 +71,13 @@ sealed class ChatServer
     }
 
     /// <summary>
-    /// Each packet goes on its own, ended by a NUL byte.
+    /// The packets go in one write, each ended by a NUL byte, as a server sends what it has.
     /// </summary>
-    static void Send(NetworkStream stream, string packet)
+    static void Send(NetworkStream stream, System.Collections.Generic.IEnumerable<string> packets)
     {
-        stream.Write(Encoding.UTF8.GetBytes(packet + "\0"));
+        var bytes = Encoding.UTF8.GetBytes(string.Concat(packets.Select(packet => packet + "\0")));
+        if (bytes.Length == 0) return;
+        stream.Write(bytes);
         stream.Flush();
-        Thread.Sleep(50);
     }
 }

@@ -246,6 +246,8 @@ static class Program
     {
         var form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(request.Body));
         var channel = form["v"];
+        if (!File.Exists(Path.Combine(root, "jk.nicovideo.jp", "chat", Path.GetFileName(channel))))
+            return NotFound();
         var text = string.Format("thread_id={0}&ms=127.0.0.1&ms_port={1}", channel, chat.Port);
         return new Response(200, "text/plain", Encoding.ASCII.GetBytes(text));
     }

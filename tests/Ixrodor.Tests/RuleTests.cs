@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Ixrodor.Providers;
 using Xunit;
@@ -221,6 +222,26 @@ namespace Ixrodor.Tests
         {
             Assert.True(Task.Run(() => Assert.Throws<IOException>(() => new ThrowingProvider().CreateBoardMenu())).Wait(TimeSpan.FromSeconds(10)));
             Assert.True(Task.Run(() => Assert.Throws<IOException>(() => new ThrowingReader().GetNewComments())).Wait(TimeSpan.FromSeconds(10)));
+        }
+
+        static Exception Failure(ArticleReader reader)
+        {
+            for (var start = DateTime.UtcNow; DateTime.UtcNow - start < TimeSpan.FromSeconds(10); Thread.Sleep(100))
+            {
+                try { reader.GetNewComments(); }
+                catch (Exception ex) { return ex; }
+            }
+            return null;
+        }
+
+        [Fact]
+        public void NicoVideoReaderReportsWhatStopsIt()
+        {
+            using (var reader = Site.Article("http://nicovideo.jp/jk/jk9/live").CreateReader())
+                Assert.IsType<WebException>(Failure(reader));
+            File.WriteAllText(Site.Path("jk.nicovideo.jp/chat/jk2"), "<chat thread=\"jk2\" no=\"1\" date=\"soon\">壊れた</chat>\n");
+            using (var reader = Site.Article("http://nicovideo.jp/jk/jk2/live").CreateReader())
+                Assert.IsType<InvalidOperationException>(Failure(reader));
         }
 
         [Fact]

@@ -24,6 +24,9 @@ namespace Ixrodor.Providers.NicoVideo {
 		
 		long maxCommentId;
 		int readCount;
+		// The error that stopped the reading thread, handed to every later GetNewCommentsImpl.
+		volatile Exception failure;
+		volatile Socket socket;
 
 		public NicoVideoReader(ArticleDesc desc) {
 			this.desc = desc;
@@ -33,8 +36,9 @@ namespace Ixrodor.Providers.NicoVideo {
 		}
 
 		protected override void DisposeImpl() {
-			// Interrupting wakes the thread from a sleep; a blocking Receive is not woken by this.
+			// Interrupting wakes the thread from a sleep; closing the socket ends a blocking Receive.
 			thread.Interrupt();
+			socket?.Close();
 		}
 
 		readonly ConcurrentQueue<Chat> stream = new ConcurrentQueue<Chat>();
@@ -46,24 +50,24 @@ namespace Ixrodor.Providers.NicoVideo {
 			string address;
 			int port;
 
-			using (var client = new WebClient()) {
-				client.Encoding = Encoding.UTF8;
-				client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-				client.Headers.Add("User-Agent", "NicoNicoCommentary");
-				client.Headers.Add("Host", "jk.nicovideo.jp");
-				client.Headers.Add("Cache-Control", "no-cache");
-
-				// The reply is "key=value&..." parsed case-insensitively; a missing key throws on
-				// this thread, so no comments are ever read.
-				var parameters = client.UploadString("http://jk.nicovideo.jp/api/v2_app/getflv", "v=" + desc.BoardName).Split(new[] { '&' }).Select(kv => kv.Split(new[] { '=' })).ToDictionary(kv => kv[0], kv => kv[1], StringComparer.OrdinalIgnoreCase);
-				threadId = parameters["thread_id"];
-				address = parameters["ms"];
-				port = Int32.Parse(parameters["ms_port"]);
-			}
-
 			try {
+				using (var client = new WebClient()) {
+					client.Encoding = Encoding.UTF8;
+					client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+					client.Headers.Add("User-Agent", "NicoNicoCommentary");
+					client.Headers.Add("Host", "jk.nicovideo.jp");
+					client.Headers.Add("Cache-Control", "no-cache");
+
+					// The reply is "key=value&..." parsed case-insensitively; a failed request or a
+					// missing key stops the reader with that error.
+					var parameters = client.UploadString("http://jk.nicovideo.jp/api/v2_app/getflv", "v=" + desc.BoardName).Split(new[] { '&' }).Select(kv => kv.Split(new[] { '=' })).ToDictionary(kv => kv[0], kv => kv[1], StringComparer.OrdinalIgnoreCase);
+					threadId = parameters["thread_id"];
+					address = parameters["ms"];
+					port = Int32.Parse(parameters["ms_port"]);
+				}
+
 				while (!Disposed) {
-					using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
+					using (var socket = this.socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
 						try {
 							socket.Connect(address, port);
 						}
@@ -84,19 +88,26 @@ namespace Ixrodor.Providers.NicoVideo {
 
 						var data = new byte[2048];
 						var ser = new XmlSerializer(typeof(Chat));
+						// Each packet ends with a NUL; one Receive may hold several packets, or part
+						// of one, so the bytes gather here until their NUL arrives.
+						var packet = new MemoryStream();
 
 						while (!Disposed && socket.Connected) {
 							var dataLength = socket.Receive(data);
 							if (dataLength == 0) break;
-							// Byte 1 is checked against 'c' so only "<chat" packets are parsed;
-							// other packets are skipped.
-							if (data[1] != 0x63) continue;
-							// Assumes one whole chat element per Receive of at most 2048 bytes; the
-							// NUL that ends it is left out, since the deserializer rejects it. A
-							// parse failure ends the read loop via the outer catch.
-							var end = Array.IndexOf<byte>(data, 0, 0, dataLength);
-							var chat = (Chat)ser.Deserialize(new MemoryStream(data, 0, end < 0 ? dataLength : end, false));
-							stream.Enqueue(chat);
+							for (int i = 0; i < dataLength; i++) {
+								if (data[i] != 0) {
+									packet.WriteByte(data[i]);
+									continue;
+								}
+								var bytes = packet.ToArray();
+								packet.SetLength(0);
+								// Byte 1 is checked against 'c' so only "<chat" packets are parsed;
+								// other packets are skipped. A parse failure stops the reader via the
+								// outer catch.
+								if (bytes.Length > 1 && bytes[1] == 0x63)
+									stream.Enqueue((Chat)ser.Deserialize(new MemoryStream(bytes, false)));
+							}
 						}
 
 						try {
@@ -111,7 +122,8 @@ namespace Ixrodor.Providers.NicoVideo {
 					}
 				}
 			}
-			catch (Exception) {
+			catch (Exception ex) {
+				failure = ex;
 			}
 		}
 
@@ -130,7 +142,7 @@ namespace Ixrodor.Providers.NicoVideo {
 					var comment = new Comment(
 						++readCount,
 						UnixTimeOrigin.AddSeconds(packet.Date),
-						packet.Body.Split(NICOVIDEO_LINE_SPLITTER, StringSplitOptions.None),
+						(packet.Body ?? "").Split(NICOVIDEO_LINE_SPLITTER, StringSplitOptions.None),
 						new[] { packet.UserId, packet.Mail },
 						CommentType.Written,
 						null);
@@ -147,7 +159,7 @@ namespace Ixrodor.Providers.NicoVideo {
 				return;
 			}
 
-			handler(archive, null, state);
+			handler(archive, failure, state);
 		}
 	}
 }
