@@ -80,8 +80,8 @@ namespace Ixrodor.Tests
         [Fact]
         public void BoardSnapshotsReportThreadsThatAppearAndVanish()
         {
-            Site.Dat("viper.2ch.sc", "snap", "1765000010", Site.Utf8, Site.Line("名無し", "一", "消えるスレ"));
-            Site.Dat("viper.2ch.sc", "snap", "1765000011", Site.Utf8, Site.Line("名無し", "一", "残るスレ"), Site.Line("名無し", "二"));
+            Site.Dat("viper.2ch.sc", "snap", "1765000010", Site.ShiftJis, Site.Line("名無し", "一", "消えるスレ"));
+            Site.Dat("viper.2ch.sc", "snap", "1765000011", Site.ShiftJis, Site.Line("名無し", "一", "残るスレ"), Site.Line("名無し", "二"));
             var service = Service.ParseUrl("http://viper.2ch.sc/snap/", out var bdesc, out _);
             var board = service.GetBoard(bdesc.Value);
 
@@ -93,7 +93,7 @@ namespace Ixrodor.Tests
             board.OnNewArticlesAppeared += list => appeared = list;
             board.OnArticlesDisappeared += list => disappeared = list;
             File.Delete(Site.Path("viper.2ch.sc/snap/dat/1765000010.dat"));
-            Site.Dat("viper.2ch.sc", "snap", "1765000012", Site.Utf8, Site.Line("名無し", "一", "新スレ"));
+            Site.Dat("viper.2ch.sc", "snap", "1765000012", Site.ShiftJis, Site.Line("名無し", "一", "新スレ"));
             board.CreateSnapshot();
 
             Assert.Equal("1765000012", Assert.Single(appeared).Key.Name);
@@ -105,14 +105,14 @@ namespace Ixrodor.Tests
         [Fact]
         public void DatThreadGivesAllCommentsThenOnlyTheNewOne()
         {
-            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000001", Site.Utf8, Site.Line("名無し", "一 <br> 二", "読むスレ"), Site.Line("名無し", "三"));
+            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000001", Site.ShiftJis, Site.Line("名無し", "一 <br> 二", "読むスレ"), Site.Line("名無し", "三"));
             var article = Site.Article("http://viper.2ch.sc/test/read.cgi/news4vip/1765000001/");
             using var reader = article.CreateReader();
 
             var first = reader.GetNewComments();
             Assert.Equal(new[] { 1, 2 }, first.Select(c => c.Number));
             Assert.Equal(new[] { "一", "二" }, first[0].Body);
-            File.AppendAllText(dat, Site.Line("名無し", "四"));
+            File.AppendAllText(dat, Site.Line("名無し", "四"), Site.ShiftJis);
             Assert.Equal("四", Assert.Single(reader.GetNewComments()).Body[0]);
             Assert.Equal(3, article.LastCommentNumber);
         }
@@ -120,7 +120,7 @@ namespace Ixrodor.Tests
         [Fact]
         public void OverThousandLineEndsTheArticle()
         {
-            Site.Dat("viper.2ch.sc", "news4vip", "1765000002", Site.Utf8, Site.Line("名無し", "一", "埋まるスレ"), "１００１<><>Over 1000 Thread<> このスレッドは１０００を超えました。 <>\n");
+            Site.Dat("viper.2ch.sc", "news4vip", "1765000002", Site.ShiftJis, Site.Line("名無し", "一", "埋まるスレ"), "１００１<><>Over 1000 Thread<> このスレッドは１０００を超えました。 <>\n");
             var article = Site.Article("http://viper.2ch.sc/test/read.cgi/news4vip/1765000002/");
             var terminated = false;
             article.OnTerminated += a => terminated = true;
@@ -206,7 +206,7 @@ namespace Ixrodor.Tests
         [Fact]
         public void PostGoesThroughTheConfirmationAndReadsBack()
         {
-            Site.Dat("viper.2ch.sc", "news4vip", "1765000003", Site.Utf8, Site.Line("名無し", "一", "書くスレ"));
+            Site.Dat("viper.2ch.sc", "news4vip", "1765000003", Site.ShiftJis, Site.Line("名無し", "一", "書くスレ"));
             var url = "http://viper.2ch.sc/test/read.cgi/news4vip/1765000003/";
             var article = Site.Article(url);
             using var reader = article.CreateReader();
@@ -239,7 +239,7 @@ namespace Ixrodor.Tests
         [Fact]
         public void SignInReadsThroughOfflaw()
         {
-            Site.Dat("viper.2ch.sc", "news4vip", "1765000005", Site.Utf8, Site.Line("名無し", "会員", "会員スレ"));
+            Site.Dat("viper.2ch.sc", "news4vip", "1765000005", Site.ShiftJis, Site.Line("名無し", "会員", "会員スレ"));
             try
             {
                 MoritapoUtil.UpdateSessionId("tester", "wrong");
@@ -261,7 +261,7 @@ namespace Ixrodor.Tests
         [Fact]
         public void RecorderWritesTheThreadAndThenOnlyNewComments()
         {
-            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000006", Site.Utf8, Site.Line("なな &amp; し", "一", "録画スレ"), Site.Line("名無し", "二"));
+            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000006", Site.ShiftJis, Site.Line("なな &amp; し", "一", "録画スレ"), Site.Line("名無し", "二"));
             var article = Site.Article("http://viper.2ch.sc/test/read.cgi/news4vip/1765000006/");
             article.Title = "録画スレ";
             using var reader = article.CreateReader();
@@ -281,7 +281,7 @@ namespace Ixrodor.Tests
                     Assert.Equal("なな & し", article.Service.ExtractCommectContents(article.Key, comments[0]).Author);
                 }
 
-                File.AppendAllText(dat, Site.Line("名無し", "三"));
+                File.AppendAllText(dat, Site.Line("名無し", "三"), Site.ShiftJis);
                 reader.GetNewComments();
                 recorder.Record(article);
                 var after = File.ReadAllLines(file, Site.ShiftJis);

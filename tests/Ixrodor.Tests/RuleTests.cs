@@ -95,7 +95,7 @@ namespace Ixrodor.Tests
         [Fact]
         public void CommentsPerMinuteComeFromTwoCountsOrFromTheThreadsAge()
         {
-            var dat = Site.Dat("viper.2ch.sc", "cpm", "1765000020", Site.Utf8, Site.Line("名無し", "一", "勢いスレ"), Site.Line("名無し", "二"));
+            var dat = Site.Dat("viper.2ch.sc", "cpm", "1765000020", Site.ShiftJis, Site.Line("名無し", "一", "勢いスレ"), Site.Line("名無し", "二"));
             var service = Service.ParseUrl("http://viper.2ch.sc/cpm/", out var bdesc, out _);
             var board = service.GetBoard(bdesc.Value);
             Assert.Null(board.GetCpmForEachArticles());
@@ -104,7 +104,7 @@ namespace Ixrodor.Tests
             var age = board.GetSnapshot(0).Timestamp - new DateTime(1970, 1, 1).AddSeconds(1765000020);
             Assert.Equal(2 / age.TotalMinutes, board.GetCpmForEachArticles().Single().Value.Value, 6);
 
-            File.AppendAllText(dat, Site.Line("名無し", "三") + Site.Line("名無し", "四") + Site.Line("名無し", "五"));
+            File.AppendAllText(dat, Site.Line("名無し", "三") + Site.Line("名無し", "四") + Site.Line("名無し", "五"), Site.ShiftJis);
             board.CreateSnapshot();
             var interval = board.GetSnapshot(0).Timestamp - board.GetSnapshot(1).Timestamp;
             Assert.Equal(3 / interval.TotalMinutes, board.GetCpmForEachArticles().Single().Value.Value, 6);
@@ -163,11 +163,11 @@ namespace Ixrodor.Tests
         [Fact]
         public void PartialAnswerOffItsLineResetsTheReader()
         {
-            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000004", Site.Utf8, Site.Line("名無し", "一", "ずれるスレ"), Site.Line("名無し", "二"));
+            var dat = Site.Dat("viper.2ch.sc", "news4vip", "1765000004", Site.ShiftJis, Site.Line("名無し", "一", "ずれるスレ"), Site.Line("名無し", "二"));
             using var reader = Site.Article("http://viper.2ch.sc/test/read.cgi/news4vip/1765000004/").CreateReader();
             Assert.Equal(2, reader.GetNewComments().Count);
 
-            File.WriteAllText(dat, "X" + File.ReadAllText(dat), Site.Utf8);
+            File.WriteAllText(dat, "X" + File.ReadAllText(dat, Site.ShiftJis), Site.ShiftJis);
             Assert.Throws<WebException>(() => reader.GetNewComments());
             Assert.Equal(new[] { 1, 2 }, reader.GetNewComments().Select(c => c.Number));
         }

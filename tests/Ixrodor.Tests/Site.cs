@@ -23,7 +23,6 @@ namespace Ixrodor.Tests
             _ = Service.Services;
         }
 
-        public static readonly Encoding Utf8 = new UTF8Encoding(false);
         public static readonly Encoding ShiftJis = Encoding.GetEncoding("Shift_JIS");
         public static readonly Encoding EucJp = Encoding.GetEncoding("euc-jp");
 

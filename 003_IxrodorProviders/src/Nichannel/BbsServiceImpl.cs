@@ -22,7 +22,7 @@ namespace Ixrodor.Providers.Nichannel
         /// </summary>
         public override Encoding Encoding
         {
-            get { return Encoding.UTF8; }
+            get { return Encoding.GetEncoding("Shift_JIS"); }
         }
 
         public override Encoding MenuEncoding
