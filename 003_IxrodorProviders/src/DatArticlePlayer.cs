@@ -85,6 +85,7 @@ namespace Ixrodor.Providers
 
     public void Play ()
     {
+      if (Playing) return;
       // Resuming adds the paused duration to the offset so play time continues from where it
       // stopped.
       timeOffset = (TimeSpan)timeOffset + (Chronos.UtcNow - (DateTime)pauseTime);
@@ -115,9 +116,8 @@ namespace Ixrodor.Providers
         while (readCount < comments.Length)
         {
           var comment = comments[readCount];
-          // The first comment is always emitted once playing, even if its time has not been
-          // reached yet.
-          if (readCount > 0 && comment.Time + offset > now)
+          // A comment is emitted once playing has reached its time.
+          if (comment.Time + offset > now)
             break;
           newCommentsOfThisTime.Add (comment.Source);
           ++readCount;

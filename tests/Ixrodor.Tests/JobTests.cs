@@ -298,7 +298,7 @@ namespace Ixrodor.Tests
         public void ReplayGivesTheSetsCommentsAsPlayTimePasses()
         {
             var origin = DateTime.UtcNow;
-            var set = new[] { origin, origin.AddSeconds(1.5) }.Select((time, i) =>
+            var set = new[] { origin.AddSeconds(1), origin.AddSeconds(3) }.Select((time, i) =>
                 new CommentContents(new Comment(i + 1, time, new[] { "再生" + (i + 1) }, null, CommentType.Written), null, null, null, time)).ToArray();
             var url = DatService.RegisterDataSet(set, origin, TimeSpan.FromMinutes(1));
 
@@ -306,6 +306,8 @@ namespace Ixrodor.Tests
             Assert.IsType<DatService>(article.Service);
             using (var reader = article.CreateReader())
             {
+                Assert.Empty(reader.GetNewComments());
+                Thread.Sleep(2000);
                 Assert.Equal("再生1", Assert.Single(reader.GetNewComments()).Body[0]);
                 Thread.Sleep(2000);
                 Assert.Equal("再生2", Assert.Single(reader.GetNewComments()).Body[0]);
