@@ -30,12 +30,13 @@ namespace Ixrodor.Providers {
 
 		/// <summary>
 		/// Returns the text between the first startTag at or after startIndex and the next endTag,
-		/// or null if either is missing. The search is not bounded by the enclosing post, so a
-		/// missing tag can pick up a later post's content.
+		/// or null if either is missing. The startTag is searched only up to the next post, so a
+		/// missing tag never picks up a later post's content.
 		/// </summary>
 		protected static string ExtractDiv(string html, int startIndex, string startTag, string endTag = "</div>") {
+			int next = html.IndexOf("<div class=\"post\"", startIndex + 1);
 			int start = html.IndexOf(startTag, startIndex);
-			if (start < 0) return null;
+			if (start < 0 || (next >= 0 && start > next)) return null;
 			start += startTag.Length;
 			int end = html.IndexOf(endTag, start);
 			if (end < 0) return null;

@@ -76,8 +76,8 @@ namespace Ixrodor.Providers {
       var title = ExtractTitle(html);
 
       return pds.Select(p => {
-        // Value throws if reAuthor finds no name markup in the author cell.
-        var au = ExtractAuthor(p.author).Value;
+        // An author cell without name markup is a plain name with no mail.
+        var au = ExtractAuthor(p.author) ?? new AuthorInfo(p.author, "");
         return new ReadCgiPost() {
           number = p.number,
           datetime = p.datetime,
