@@ -93,10 +93,13 @@ namespace Ixrodor.Providers
                     }
                     catch (IOException)
                     {
+                        // The comment is tried again by the next Record.
+                        break;
                     }
                 }
 
-                // Records the last number actually written; after a gap at n, this is n-1.
+                // Records the last number actually written; after a gap or a failed write at n,
+                // this is n-1.
                 recordLogs[article.Key] = n - 1;
             }
         }
@@ -137,9 +140,9 @@ namespace Ixrodor.Providers
                 buf.Append(HttpUtility.HtmlEncode(seg));
                 buf.Append(" <br> ");
             }
-            // Removes the trailing " <br> " (6 chars); with an empty Body this would instead cut
-            // into the date field.
-            buf.Length -= 6;
+            // Removes the trailing " <br> " (6 chars), which an empty Body has not written.
+            if (contents.Body.Length > 0)
+                buf.Length -= 6;
             // 改行文字の禁止
             buf.Append(" <>");
         }
