@@ -57,18 +57,20 @@ namespace Ixrodor.Providers
             req.UserAgent = "User-Agent: DOLIB/1.00"; // みんなのTOOL用
             var nichUA = "Ixrodor/" + AppVersion.ProgramVersion;
             req.Headers["X-2ch-UA"] = nichUA; // みんなのTOOL用
-            Stream st = req.GetRequestStream();
-            formData.WriteTo(st);
-            st.Flush();
+            using (Stream st = req.GetRequestStream())
+            {
+                formData.WriteTo(st);
+                st.Flush();
+            }
 
             WebResponse resp = req.GetResponse();
             try
             {
                 Stream sr = NetUtility.GetPlainStream(resp);
                 byte[] buffer = new byte[2048];
-                // Only a single Read of up to 2048 bytes is done; the reply is expected to fit in
-                // one line.
-                int count = sr.Read(buffer, 0, buffer.Length);
+                // Reads up to 2048 bytes, however many chunks they come in; the reply is expected
+                // to fit in one line.
+                int count = sr.ReadAtLeast(buffer, buffer.Length, false);
                 string line = Encoding.ASCII.GetString(buffer, 0, count).TrimEnd(new char[] { '\r', '\n' });
                 if (!line.StartsWith("SESSION-ID="))
                     throw new ApplicationException(line);

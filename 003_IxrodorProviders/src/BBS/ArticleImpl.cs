@@ -110,9 +110,11 @@ namespace Ixrodor.Providers.BBS
 			req.AllowAutoRedirect = false;
 			req.CookieContainer = session.Cookies;
 
-			var stream = req.GetRequestStream();
-			stream.Write(data, 0, data.Length);
-			stream.Flush();
+			using (var stream = req.GetRequestStream())
+			{
+				stream.Write(data, 0, data.Length);
+				stream.Flush();
+			}
 
 			var response = (HttpWebResponse)req.GetResponse();
 			return response;
