@@ -79,7 +79,7 @@ namespace Ixrodor.Providers.Gochannel
 
                     if (exitCode != 0)
                     {
-                        throw new IOException("curl returned error code: " + p.ExitCode.ToString());
+                        throw new IOException("curl returned error code: " + exitCode.ToString());
                     }
                 }
                 if (buf.Count == 0) throw new IOException("No data received: " + url?.ToString());
@@ -94,8 +94,9 @@ namespace Ixrodor.Providers.Gochannel
 
             var responseCode = buf[0];
             // Headers run from the second line to the first empty line. Each is split at its first
-            // colon only, so values containing colons stay whole.
-            var responseHeaders = buf.Skip(1).TakeWhile(line => !string.IsNullOrEmpty(line)).Select(line => line.Split(new[] { ':' }, 2)).ToDictionary(item => item[0].Trim(), item => item[1].Trim(), StringComparer.InvariantCultureIgnoreCase);
+            // colon only, so values containing colons stay whole; of a name given twice, the first
+            // is kept.
+            var responseHeaders = buf.Skip(1).TakeWhile(line => !string.IsNullOrEmpty(line)).Select(line => line.Split(new[] { ':' }, 2)).GroupBy(item => item[0].Trim(), StringComparer.InvariantCultureIgnoreCase).ToDictionary(group => group.Key, group => group.First()[1].Trim(), StringComparer.InvariantCultureIgnoreCase);
             // The body is everything after the first empty line, one comment entry per line.
             string[] contents = buf.SkipWhile(line => !string.IsNullOrEmpty(line)).Skip(1).ToArray();
             var timestamp = responseHeaders.GetValueOr("Date");
