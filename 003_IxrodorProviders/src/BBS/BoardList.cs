@@ -15,7 +15,7 @@ namespace Ixrodor.Providers.BBS
 			try
 			{ 
 				// Reads from the current working directory.
-				using (Stream stream = new FileStream("boardlist.xml", FileMode.Open))
+				using (Stream stream = new FileStream("boardlist.xml", FileMode.Open, FileAccess.Read))
 				{
 					return (BoardList)serializer.Deserialize(stream);
 				}

@@ -111,10 +111,13 @@ namespace Ixrodor.Providers.BBS
 						attrmap[name.ToLower()] = value;
 					}
 
-					// Throws KeyNotFoundException for an input that has no name or no value
-					// attribute.
-					var fieldname = attrmap["name"].Trim('"');
-					var fieldvalue = HttpUtility.HtmlDecode(attrmap["value"].Trim('"'));
+					// An input that has no name or no value attribute, such as a plain submit
+					// button, is skipped.
+					string rawname, rawvalue;
+					if (!attrmap.TryGetValue("name", out rawname) || !attrmap.TryGetValue("value", out rawvalue))
+						continue;
+					var fieldname = rawname.Trim('"');
+					var fieldvalue = HttpUtility.HtmlDecode(rawvalue.Trim('"'));
 
 					// Known fields are updated in place; unknown hidden fields go to the session
 					// and are sent with later posts.

@@ -65,7 +65,7 @@ namespace Ixrodor.Providers.Bookmark
             var xmls = new XmlSerializer(typeof(BoardList));
             try
             {
-                using(var file = new FileStream("boardlist.xml", FileMode.Open))
+                using(var file = new FileStream("boardlist.xml", FileMode.Open, FileAccess.Read))
                 {
                     return (BoardList)xmls.Deserialize(file);
                 }

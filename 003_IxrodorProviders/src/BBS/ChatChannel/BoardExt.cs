@@ -30,7 +30,7 @@ namespace Ixrodor.Providers.BBS.ChatChannel
 
 		protected override Article   CreateArticle(ArticleDesc desc)
 		{
-			return new Ixrodor.Providers.BBS.Nichannel.ArticleExt(this, desc);
+			return new ArticleExt(this, desc);
 		}
 	}
 }

@@ -74,7 +74,7 @@ namespace Ixrodor.Providers.BBS.Nichannel
 					throw new FormatException(comps[2]);
 				var dateString = dt.Groups["date"].Value + " " + dt.Groups["time"].Value;
 				// FFF accepts a time with or without fractional seconds.
-				var utc = DateTime.ParseExact(dateString, "yyyy/MM/dd HH:mm:ss.FFF", null);
+				var utc = DateTime.ParseExact(dateString, "yyyy/MM/dd HH:mm:ss.FFF", System.Globalization.CultureInfo.InvariantCulture);
 				var name = comps[0];
 				string footnote = null;
 				// A name ending in "<b>" has a trailer after its last "</b>"; that trailer, minus
