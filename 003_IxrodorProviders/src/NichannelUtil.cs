@@ -95,6 +95,7 @@ namespace Ixrodor.Providers
             if (name.Length > 0) name += " ";
             name += body.Substring(pos);
             name = HttpUtility.HtmlDecode(name);
+            repl = HttpUtility.HtmlDecode(repl);
         }
 
         private static void ParseAttributeField(string field, out DateTime? time, out string hash, out string beid)

@@ -69,7 +69,7 @@ namespace Ixrodor.Providers.Nichannel
 			rq.Timeout = 5000;
 			rq.KeepAlive = true;
 			using (var res = await rq.GetResponseAsync()) {
-				var json = JsonSerializer.Deserialize<Dictionary<string, JsonValue>>(await new System.IO.StreamReader(res.GetPlainStream(), System.Text.Encoding.UTF8).ReadToEndAsync())["threads"];
+				var json = JsonSerializer.Deserialize<Dictionary<string, JsonNode>>(await new System.IO.StreamReader(res.GetPlainStream(), System.Text.Encoding.UTF8).ReadToEndAsync())["threads"];
 				foreach (var ar in json.AsArray().OfType<JsonArray>()) {
 					var ntants = ar[0].GetValue<int>();
 					var num = ar[1].GetValue<int>();
