@@ -59,7 +59,7 @@ namespace Ixrodor
         /// <summary>
         /// Stamped with the current UTC time when the archive is created.
         /// </summary>
-        public DateTime RequestTime = Chronos.UtcNow;
+        public DateTime RequestTime = DateTime.UtcNow;
 
 
         public CommentArchive() { }

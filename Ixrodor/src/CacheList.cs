@@ -31,7 +31,7 @@ namespace Ixrodor {
       CLEAN_INTERVAL = TimeSpan.FromSeconds(20);
       disposer = DoDispose;
       // One background thread sweeps every registered list each CLEAN_INTERVAL, 20 seconds.
-      cleaner = Chronos.CreateThread(DoKickClean);
+      cleaner = new Thread(DoKickClean);
       cleaner.Name = "CACHE_CLEANER";
       cleaner.IsBackground = true;
       cleaner.Start();
@@ -181,7 +181,7 @@ namespace Ixrodor {
       // when something must be removed.
       rwlock.EnterUpgradeableReadLock(); try {
         bool entered = false; try {
-          var time = Chronos.UtcNow;
+          var time = DateTime.UtcNow;
           while (list.Count > minsize) {
             var node = list.Last;
             // The tail is the oldest entry; if it is within both the size and the age limits,
@@ -305,7 +305,7 @@ namespace Ixrodor {
     }
 
     public bool Add(T value, DateTime time) { return Add(value, time, true); }
-    public bool Add(T value, bool refresh) { return Add(value, Chronos.UtcNow, refresh); }
+    public bool Add(T value, bool refresh) { return Add(value, DateTime.UtcNow, refresh); }
     public bool Add(T value) { return Add(value, true); }
 
     public void Remove(T value) {

@@ -151,9 +151,9 @@ namespace Ixrodor {
         public void CreateArticleMenu(BoardDesc desc, ArticleMenuHandler handler) {
             // The request time is taken before the call and the response time inside the callback,
             // so the menu records both.
-            var t0 = Chronos.UtcNow;
+            var t0 = DateTime.UtcNow;
             CreateArticleMenuImpl(desc, delegate (ArticleInfo[] result, DateTime? srv, Exception error) {
-                var t1 = Chronos.UtcNow;
+                var t1 = DateTime.UtcNow;
 
                 Board board = FindBoard(desc.Key);
                 // Only a board already cached on this service gets the menu, so this call never

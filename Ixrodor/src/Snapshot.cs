@@ -4,9 +4,9 @@ using System.Collections.Generic;
 namespace Ixrodor {
     public abstract class Snapshot {
         /// <summary>
-        /// Set from Chronos when the snapshot object is constructed.
+        /// Set to the current UTC time when the snapshot object is constructed.
         /// </summary>
-        public readonly DateTime Timestamp = Chronos.UtcNow;
+        public readonly DateTime Timestamp = DateTime.UtcNow;
     }
 
     public class SnapshotCollection<T> where T : Snapshot {

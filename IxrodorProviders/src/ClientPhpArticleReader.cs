@@ -41,7 +41,7 @@ namespace Ixrodor.Providers
       RetrieveData (readCount, (response, error, state, comnum, clcb) =>
       {
         var comments = new CommentArchive();
-        comments.ResponseTime = Chronos.UtcNow;
+        comments.ResponseTime = DateTime.UtcNow;
         if (response == null)
         {
           try { handler (comments, error, state); }

@@ -25,7 +25,7 @@ namespace Ixrodor.Providers
       this.origin = playOrigin;
       this.length = playLength;
       // timeOffset maps wall-clock time to play time: play time = now - timeOffset.
-      timeOffset = Chronos.UtcNow - playOrigin;
+      timeOffset = DateTime.UtcNow - playOrigin;
       Pause ();
     }
 
@@ -43,17 +43,17 @@ namespace Ixrodor.Providers
       get
       {
         if (Playing)
-          return Chronos.UtcNow - timeOffset;
+          return DateTime.UtcNow - timeOffset;
         // While paused, play time stays frozen at the pause moment.
         return pauseTime - timeOffset;
       }
       set
       {
         if (Playing)
-          timeOffset = Chronos.UtcNow - value;
+          timeOffset = DateTime.UtcNow - value;
         else
         {
-          pauseTime = Chronos.UtcNow;
+          pauseTime = DateTime.UtcNow;
           timeOffset = pauseTime - value;
         }
         // comments must be sorted by Time and every Time must be non-null for the binary search;
@@ -88,19 +88,19 @@ namespace Ixrodor.Providers
       if (Playing) return;
       // Resuming adds the paused duration to the offset so play time continues from where it
       // stopped.
-      timeOffset = (TimeSpan)timeOffset + (Chronos.UtcNow - (DateTime)pauseTime);
+      timeOffset = (TimeSpan)timeOffset + (DateTime.UtcNow - (DateTime)pauseTime);
       Playing = true;
     }
 
     public void Pause ()
     {
-      pauseTime = Chronos.UtcNow;
+      pauseTime = DateTime.UtcNow;
       Playing = false;
     }
 
     public override void GetNewComments<T> (CommentArchiveHandler<T> handler, T state)
     {
-      var now = Chronos.UtcNow;
+      var now = DateTime.UtcNow;
       var playTime = PlayTime;
       var newCommentsOfThisTime = new CommentArchive ()
       {

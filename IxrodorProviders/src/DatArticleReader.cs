@@ -40,7 +40,7 @@ namespace Ixrodor.Providers
             RetrieveData(readCount, delegate (HttpWebResponse response, Exception error, T state, int? comnum, Action<long> clcb)
             {
                 CommentArchive archive = new CommentArchive();
-                archive.ResponseTime = Chronos.UtcNow;
+                archive.ResponseTime = DateTime.UtcNow;
                 if (response == null)
                 {
                     try

@@ -38,7 +38,7 @@ namespace Ixrodor.Providers
         {
             var response = new CommentArchive();
             // Stamped before parsing because it doubles as the fallback server time.
-            response.ResponseTime = Chronos.UtcNow;
+            response.ResponseTime = DateTime.UtcNow;
 
             // Null contents means retrieval failed. The handler is still called, with an empty
             // archive and the error, and its exceptions are swallowed.

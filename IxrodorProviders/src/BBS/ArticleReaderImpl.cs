@@ -59,7 +59,7 @@ namespace Ixrodor.Providers.BBS
 					// The server clock is sampled from every response so the article can track the
 					// smallest gap to the local clock.
 					date = DateTime.Parse(response.Headers[HttpResponseHeader.Date]);
-					article.UpdateServerToLocalTimeInterval(Chronos.Now - date);
+					article.UpdateServerToLocalTimeInterval(DateTime.Now - date);
 				}
 
 				var responseStream = response.GetResponseStream();

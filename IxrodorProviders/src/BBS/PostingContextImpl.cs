@@ -39,7 +39,7 @@ namespace Ixrodor.Providers.BBS
 			formdata["bbs"] = article.Board.Name;
 			formdata["key"] = article.Key.Number;
 			// The form time is set ten minutes in the past, as Unix seconds.
-			TimeSpan ts = Chronos.UtcNow - TimeSpan.FromMinutes(10) - UnixEpoch;
+			TimeSpan ts = DateTime.UtcNow - TimeSpan.FromMinutes(10) - UnixEpoch;
 			formdata["time"] = ((long)ts.TotalSeconds).ToString();
 			formdata["submit"] = "書き込む";
 			formdata["FROM"] = author;

@@ -23,7 +23,7 @@ namespace Ixrodor.Providers.Demonstration
 		private static string selectBody()
 		{
 			// クライアントの体験初期化のため。試験用だから相対時間つけるとかは省略
-			switch (Chronos.UtcNow.Millisecond % 10)
+			switch (DateTime.UtcNow.Millisecond % 10)
 			{
 				case 0: return "ｷﾀ━━━━━━(ﾟ∀ﾟ)━━━━━━ !!!!!";
 				case 1: return "いい最終回だった";
@@ -74,12 +74,12 @@ namespace Ixrodor.Providers.Demonstration
 				int number = 0;
 				while (!Disposed) {
 					// 次の雛形まで1秒程度待つ。
-					Chronos.Sleep(1001);
+					Thread.Sleep(1001);
 
 					// ボディ部を選ぶ。項目は決め打ち。（選び方が理不尽でごめんなさい。表示時間の都合上。）
 					var body = selectBody().Split(CRLF, StringSplitOptions.None);
 					// とりあえず日付を生成する。欄名を変更してたりすると失敗するはず。体験用。
-					var now = Chronos.UtcNow;
+					var now = DateTime.UtcNow;
 					// The only data field is the time text; a column layout expecting more fields
 					// will not match.
 					var data = new string[] { now.ToString() };
@@ -115,7 +115,7 @@ namespace Ixrodor.Providers.Demonstration
 		{
 			// 手間だけどちゃんと作る。
 			var archive = new CommentArchive();
-			archive.ServerTime = archive.ResponseTime = archive.RequestTime = Chronos.UtcNow;
+			archive.ServerTime = archive.ResponseTime = archive.RequestTime = DateTime.UtcNow;
 			// Takes everything queued under the queue lock, so a comment is handed out only once.
 			archive.AddRange(Utility.FlushLocked(queue));
 			handler.Invoke(archive, null, state);

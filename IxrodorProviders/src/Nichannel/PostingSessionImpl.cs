@@ -46,7 +46,7 @@ namespace Ixrodor.Providers.Nichannel
 			this["bbs"] = boardName;
 			this["key"] = articleName;
 			// The form time is set ten minutes in the past, as Unix seconds.
-			this["time"] = ((long)(Chronos.UtcNow - TimeSpan.FromMinutes(10) - UnixEpoch).TotalSeconds).ToString();
+			this["time"] = ((long)(DateTime.UtcNow - TimeSpan.FromMinutes(10) - UnixEpoch).TotalSeconds).ToString();
 		}
 
 		public Encoding Encoding { get; set; }
