@@ -126,37 +126,26 @@ namespace Ixrodor.Providers
               var mail = pnode[5].GetValue<string>();
               var bodySrc = pnode[6].GetValue<string>();
 
-              // Below, process information given above.
-
-              var numberc = number;
-              var authorc = name;
-              var tripc = trip;
-              var authorcc = name;
-              var mailc = mail;
-              var hashc = id;
-              var authoridc = hashc;
-              var datetimec = timestamp;
-              var datetimecAsDateTime = NichannelUtil.ParseTimestamp (datetimec);
-              var bodyc = bodySrc;
-              var bodycc = NichannelUtil.ParseCommnentBody (bodyc);
+              var time = NichannelUtil.ParseTimestamp (timestamp);
+              var body = NichannelUtil.ParseCommnentBody (bodySrc);
 
               var ctype = NichannelUtil.CheckCommentType (
-                numberc, authorc, tripc, mailc, false/* aatrip */);
+                number, name, trip, mail, false/* aatrip */);
 
               // Comments with an unparsable timestamp or a number already delivered are dropped.
-              if (!datetimecAsDateTime.HasValue)
+              if (!time.HasValue)
                 continue;
-              if (numberc <= readCount)
+              if (number <= readCount)
                 continue;
 
-              // NOTE: DO NOT use datetimecAsDateTime to adjust server-clock.
+              // NOTE: DO NOT use time to adjust server-clock.
               // Using responsetime to adjust-clock for making sense.
-              var fixedDateTime = datetimecAsDateTime.Value.AddHours(9.0);
+              var fixedDateTime = time.Value.AddHours(9.0);
               var ns = new[]
               {
-                authorcc,
-                tripc,
-                fixedDateTime.ToString("yyyy/MM/dd(ddd) HH:mm:ss.fff") + " ID:" + authoridc,
+                name,
+                trip,
+                fixedDateTime.ToString("yyyy/MM/dd(ddd) HH:mm:ss.fff") + " ID:" + id,
                 threadTimestampStr
               };
 
@@ -167,9 +156,9 @@ namespace Ixrodor.Providers
                 ctype |= CommentType.FirstRetrieve;
 
               var comment = new Comment(
-                numberc,
-                datetimecAsDateTime.Value,
-                bodycc,
+                number,
+                time.Value,
+                body,
                 ns,
                 ctype,
                 serverTime

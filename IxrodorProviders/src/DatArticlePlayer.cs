@@ -88,7 +88,7 @@ namespace Ixrodor.Providers
       if (Playing) return;
       // Resuming adds the paused duration to the offset so play time continues from where it
       // stopped.
-      timeOffset = (TimeSpan)timeOffset + (DateTime.UtcNow - (DateTime)pauseTime);
+      timeOffset = timeOffset + (DateTime.UtcNow - pauseTime);
       Playing = true;
     }
 

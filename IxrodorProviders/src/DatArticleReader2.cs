@@ -94,12 +94,12 @@ namespace Ixrodor.Providers
                         }
                         catch (FormatException ex)
                         {
-                            System.Console.WriteLine("PARSE ERROR [{0}]: {1}", (object)thisCommentNum, (object)entry);
+                            System.Console.WriteLine("PARSE ERROR [{0}]: {1}", thisCommentNum, entry);
                         }
                         catch (Exception ex)
                         {
-                            System.Console.WriteLine("PARSE ERROR [{0}]: {1}", (object)thisCommentNum, (object)entry);
-                            System.Console.Write((object)ex);
+                            System.Console.WriteLine("PARSE ERROR [{0}]: {1}", thisCommentNum, entry);
+                            System.Console.Write(ex);
                         }
                     }
                 }

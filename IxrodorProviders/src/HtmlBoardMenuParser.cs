@@ -56,7 +56,7 @@ namespace Ixrodor.Providers
                     BoardDesc? bdesc;
                     ArticleDesc? adesc;
                     Service serv = Service.ParseUrl(url, out bdesc, out adesc);
-                    if ((object)serv != null)
+                    if (serv != null)
                         list.Add(new BoardInfo(serv, bdesc.Value, nam, grp));
                 }
             }

@@ -243,8 +243,6 @@ namespace Ixrodor.Providers
                         serverTime = comments.ResponseTime.Value;
                     }
 
-                    _ = response.StatusCode;
-
                     var rs = NetUtility.GetPlainStream(response);
                     if (clcb != null)
                     {

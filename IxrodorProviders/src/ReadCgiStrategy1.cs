@@ -118,7 +118,7 @@ namespace Ixrodor.Providers {
         var snum = m.Groups["num"].Value;
         var author = m.Groups["author"].Value;
         var datetime = m.Groups["datetime"].Value;
-        var body = m.Groups["body"].Value; ;
+        var body = m.Groups["body"].Value;
         int num;
         if (int.TryParse(snum, out num)) {
           yield return new PostData(num, author, datetime, body);

@@ -78,14 +78,12 @@ namespace Ixrodor.Providers.Nichannel
 					var htmlSafeTitle = ar[4].GetValue<string>();
 					var htmlSafeNtants = ar[5].GetValue<string>();
 					var unixTime = ar[6].GetValue<string>();
-					var sub = subid;
-					var brddat = key;
-					BbsProviderImpl.SubdomainTable[brddat] = sub; // フォールバック用
-					var tb = brddat.Split('/');
+					BbsProviderImpl.SubdomainTable[key] = subid; // フォールバック用
+					var tb = key.Split('/');
 					// Keys of the form board/dat also fill the board-only entry, so the last
 					// thread read sets the board's entry.
 					if (tb.Length == 2)
-						BbsProviderImpl.SubdomainTable[tb[0]] = sub; // フォールバック用
+						BbsProviderImpl.SubdomainTable[tb[0]] = subid; // フォールバック用
 				}
 			}
 		}

@@ -44,8 +44,7 @@ namespace Ixrodor.Providers.Nichannel
 				GroupHtmlExpression = reGroup,
 				BoardHtmlExpression = reCategory
 			}.Parse(text);
-			foreach (var r in rs) {
-				var b = r;
+			foreach (var b in rs) {
 				// The first label of the board host is the subdomain; "kita.5ch.net" gives "kita".
 				var subdomain = b.Desc.WebEntityUrl.Host.Split('.')[0];
 				// Later boards with the same name overwrite earlier ones; names are compared

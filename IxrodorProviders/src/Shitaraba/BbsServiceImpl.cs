@@ -71,9 +71,9 @@ namespace Ixrodor.Providers.Shitaraba {
 			var segments = desc.BoardName.Split('/');
 			var postUrl = GetPostingUrl(desc);
 			var refererUrl = GetRefererUrlForPosting(desc);
-			var ses = (Nichannel.PostingSessionImpl)(new PostingSessionImpl(desc, postUrl, refererUrl, segments[1], desc.ArticleName, author, mailto, body) {
+			var ses = new PostingSessionImpl(desc, postUrl, refererUrl, segments[1], desc.ArticleName, author, mailto, body) {
 				Encoding = Encoding,
-			});
+			};
 			ses.ChangeFieldName("bbs", "BBS");
 			ses.ChangeFieldName("key", "KEY");
 			ses.ChangeFieldName("time", "TIME");
