@@ -143,11 +143,11 @@ namespace Ixrodor
         /// </summary>
         private void SetOverflowed()
         {
-            var opre = false;
+            var drop = false;
             var over = false;
             lock (this)
             {
-                opre = this.dropped;
+                drop = this.dropped;
                 over = this.overflow;
                 this.overflow = true;
             }
@@ -157,7 +157,7 @@ namespace Ixrodor
                 {
                     this.OnOverflowed(this);
                 }
-                if (!opre && this.OnTerminated != null)
+                if (!drop && this.OnTerminated != null)
                 {
                     this.OnTerminated(this);
                 }

@@ -10,23 +10,23 @@ namespace Ixrodor
     public class ArticleRanking
     {
         private readonly List<ArticleInfo> ranking = new List<ArticleInfo>();
-        private readonly List<ArticleInfo> stbl = new List<ArticleInfo>();
+        private readonly List<ArticleInfo> stable = new List<ArticleInfo>();
         private readonly List<ArticleInfo> rise = new List<ArticleInfo>();
-        private readonly List<ArticleInfo> desc = new List<ArticleInfo>();
-        private readonly List<ArticleInfo> make = new List<ArticleInfo>();
+        private readonly List<ArticleInfo> descent = new List<ArticleInfo>();
+        private readonly List<ArticleInfo> coming = new List<ArticleInfo>();
         private readonly List<ArticleInfo> drop = new List<ArticleInfo>();
 
         public ArticleRanking() { }
 
         public ArticleInfo this[int rank] { get { return this.ranking[rank]; } }
 
-        public ArticleInfo[] StableArticles { get { return this.stbl.ToArray(); } }
+        public ArticleInfo[] StableArticles { get { return this.stable.ToArray(); } }
 
         public ArticleInfo[] RisingArticles { get { return this.rise.ToArray(); } }
 
-        public ArticleInfo[] DescentArticles { get { return this.desc.ToArray(); } }
+        public ArticleInfo[] DescentArticles { get { return this.descent.ToArray(); } }
 
-        public ArticleInfo[] ComingArticles { get { return this.make.ToArray(); } }
+        public ArticleInfo[] ComingArticles { get { return this.coming.ToArray(); } }
 
         public ArticleInfo[] DroppedArticles { get { return this.drop.ToArray(); } }
 
@@ -36,21 +36,21 @@ namespace Ixrodor
         /// </summary>
         public int Update(ArticleInfo[] list)
         {
-            var MovedCnt = 0;
+            var movedCount = 0;
             var found = new bool[list.Length];
-            this.stbl.Clear();
+            this.stable.Clear();
             this.rise.Clear();
-            this.desc.Clear();
-            this.make.Clear();
+            this.descent.Clear();
+            this.coming.Clear();
             this.drop.Clear();
 
             for (var i = 0; i < this.ranking.Count; i++)
             {
-                var pair = this.ranking[i];
+                var info = this.ranking[i];
                 var j = list.Length - 1;
                 for (; j >= 0; j--)
                 {
-                    if (list[j].Key == pair.Key)
+                    if (list[j].Key == info.Key)
                     {
                         found[j] = true;
                         break;
@@ -58,25 +58,25 @@ namespace Ixrodor
                 }
                 if (j < 0)
                 {
-                    this.drop.Add(pair);
-                    MovedCnt++;
+                    this.drop.Add(info);
+                    movedCount++;
                 }
                 else
                 {
                     // A smaller index in the new list means a higher rank, hence rising.
                     if (j < i)
                     {
-                        this.rise.Add(pair);
-                        MovedCnt++;
+                        this.rise.Add(info);
+                        movedCount++;
                     }
                     else if (j > i)
                     {
-                        this.desc.Add(pair);
-                        MovedCnt++;
+                        this.descent.Add(info);
+                        movedCount++;
                     }
                     else
                     {
-                        this.stbl.Add(pair);
+                        this.stable.Add(info);
                     }
                 }
             }
@@ -85,15 +85,15 @@ namespace Ixrodor
             {
                 if (!found[i])
                 {
-                    this.make.Add(list[i]);
-                    MovedCnt++;
+                    this.coming.Add(list[i]);
+                    movedCount++;
                 }
             }
 
             // The new list becomes the baseline for the next call.
             this.ranking.Clear();
             this.ranking.AddRange(list);
-            return MovedCnt;
+            return movedCount;
         }
     }
 }

@@ -72,15 +72,15 @@ namespace Ixrodor.Providers
                     // The whole body is buffered before the callback runs, so the callback gets
                     // the byte count and the connection can be released while the text is still
                     // parsed.
-                    if (clcb != null) // before genereating stream reader, some websites may take time to do important stuff.
+                    if (clcb != null) // before generating the stream reader, some websites may take time to do important stuff.
                     {
-                        var avoiderDisposeHttpConnection = new MemoryStream();
-                        input.CopyTo(avoiderDisposeHttpConnection);
+                        var buffer = new MemoryStream();
+                        input.CopyTo(buffer);
 
-                        clcb.Invoke(avoiderDisposeHttpConnection.Position);
-                        avoiderDisposeHttpConnection.Position = 0;
+                        clcb.Invoke(buffer.Position);
+                        buffer.Position = 0;
 
-                        input = avoiderDisposeHttpConnection;
+                        input = buffer;
                     }
                     StreamReader rd = new StreamReader(input, Encoding);
 

@@ -42,12 +42,12 @@ namespace Ixrodor.Providers
         {
             int id = seedId++;
 
-            var pair = new DatInfo();
-            pair.Comments = comments;
-            pair.PlayOrigin = arrival;
-            pair.PlayLength = length;
+            var info = new DatInfo();
+            info.Comments = comments;
+            info.PlayOrigin = arrival;
+            info.PlayLength = length;
             // The set stays in memory until ReleaseDataSet is called with the returned URL.
-            dict.Add(id, pair);
+            dict.Add(id, info);
 
             return new Uri(string.Format("http://dat.player.example/{0}", id));
         }
@@ -55,19 +55,19 @@ namespace Ixrodor.Providers
         {
             // Takes the first path segment, so "/12" gives 12; a missing id throws from int.Parse
             // or the indexer.
-            int id = int.Parse(url.AbsolutePath.Split(PATH_SEPARATERS, StringSplitOptions.RemoveEmptyEntries)[0]);
+            int id = int.Parse(url.AbsolutePath.Split(PATH_SEPARATORS, StringSplitOptions.RemoveEmptyEntries)[0]);
 
             dict.Remove(id);
         }
 
         public static CommentContents[] GetDataSet(Uri url)
         {
-            int id = int.Parse(url.AbsolutePath.Split(PATH_SEPARATERS, StringSplitOptions.RemoveEmptyEntries)[0]);
+            int id = int.Parse(url.AbsolutePath.Split(PATH_SEPARATORS, StringSplitOptions.RemoveEmptyEntries)[0]);
 
             return dict[id].Comments;
         }
 
-        private static readonly char[] PATH_SEPARATERS = new char[] { '/' };
+        private static readonly char[] PATH_SEPARATORS = new char[] { '/' };
 
         protected override bool ParseUrlImpl(Uri location, out BoardDesc? bdesc, out ArticleDesc? adesc)
         {

@@ -14,7 +14,7 @@ namespace Ixrodor.Providers.BBS
 	/// </summary>
 	sealed class PostingContextImpl : PostingContext
 	{
-		static readonly Regex reInupt = new Regex(@"<input (?<attr>[^>]+)>", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
+		static readonly Regex reInput = new Regex(@"<input (?<attr>[^>]+)>", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
 		static readonly Encoding SJIS = Encoding.GetEncoding("shift_jis");
 		static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1);
 		/// <summary>
@@ -89,7 +89,7 @@ namespace Ixrodor.Providers.BBS
 
 		private void UpdateFromHtml(string html, PostingSession session)
 		{
-			MatchCollection cols = reInupt.Matches(html);
+			MatchCollection cols = reInput.Matches(html);
 			foreach (Match found in cols)
 			{
 				if (found.Groups["attr"].Success)

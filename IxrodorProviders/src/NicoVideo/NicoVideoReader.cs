@@ -41,7 +41,7 @@ namespace Ixrodor.Providers.NicoVideo {
 			socket?.Close();
 		}
 
-		readonly ConcurrentQueue<Chat> stream = new ConcurrentQueue<Chat>();
+		readonly ConcurrentQueue<Chat> chats = new ConcurrentQueue<Chat>();
 
 		void UndertakeRead() {
 			Thread.CurrentThread.IsBackground = true;
@@ -106,7 +106,7 @@ namespace Ixrodor.Providers.NicoVideo {
 								// other packets are skipped. A parse failure stops the reader via the
 								// outer catch.
 								if (bytes.Length > 1 && bytes[1] == 0x63)
-									stream.Enqueue((Chat)ser.Deserialize(new MemoryStream(bytes, false)));
+									chats.Enqueue((Chat)ser.Deserialize(new MemoryStream(bytes, false)));
 							}
 						}
 
@@ -138,7 +138,7 @@ namespace Ixrodor.Providers.NicoVideo {
 			var archive = new CommentArchive();
 
 			try {
-				foreach (var packet in stream.Flush()) {
+				foreach (var packet in chats.Flush()) {
 					var comment = new Comment(
 						++readCount,
 						UnixTimeOrigin.AddSeconds(packet.Date),

@@ -61,11 +61,11 @@ namespace Ixrodor.Providers.Shitaraba {
 			var sep = entry.IndexOf("<>");
 			if (sep < 0) return null;
 
-			int dummyNumber;
+			int lineNumber;
 			// The number from the line overrides the caller's count, as gaps from deleted posts
 			// are possible.
-			if (sep > 0 && int.TryParse(entry.Substring(0, sep), out dummyNumber)) {
-				number = dummyNumber;
+			if (sep > 0 && int.TryParse(entry.Substring(0, sep), out lineNumber)) {
+				number = lineNumber;
 			}
 
 			entry = entry.Substring(sep + 2);
