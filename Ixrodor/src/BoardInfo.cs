@@ -6,8 +6,8 @@ namespace Ixrodor {
     /// </summary>
     public struct BoardInfo : IEquatable<BoardInfo> {
         /// <summary>
-        /// Field name is spelled "Serive"; GetBoard reads it, so a default-constructed BoardInfo
-        /// has no service to call.
+        /// The service of the board; GetBoard reads it, so a default-constructed BoardInfo has no
+        /// service to call.
         /// </summary>
         public readonly Service  Serive;
         public readonly BoardDesc Desc;

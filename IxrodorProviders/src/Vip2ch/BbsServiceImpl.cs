@@ -8,7 +8,7 @@ namespace Ixrodor.Providers.Vip2ch {
 	class BbsServiceImpl : BbsService {
 
 		/// <summary>
-		/// A leading dot appears to mark a host suffix covering every subdomain.
+		/// A leading dot marks a host suffix, so every subdomain matches.
 		/// </summary>
 		private static readonly string[] HOSTS = new string[] { ".vip2ch.com" };
 

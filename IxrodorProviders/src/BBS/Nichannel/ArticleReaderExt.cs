@@ -29,8 +29,7 @@ namespace Ixrodor.Providers.BBS.Nichannel
 		protected override void DisposeImpl()
 		{
 			mainPage.DisposeIfNotNull();
-			// bg20Page is never assigned in the code shown, so DisposeIfNotNull may be called on
-			// null here.
+			// bg20Page is never assigned, so DisposeIfNotNull is called on null here.
 			bg20Page.DisposeIfNotNull();
 		}
 
