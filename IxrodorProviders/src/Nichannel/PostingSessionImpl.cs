@@ -18,7 +18,6 @@ namespace Ixrodor.Providers.Nichannel
 	{
 		static readonly Regex reInput = new Regex(@"<input (?<attr>[^>]+)>", RegexOptions.IgnoreCase);
 		static readonly Regex reAttr = new Regex(@"(?<name>\w+)=(""(?<value>[^""]*)""|'(?<value>[^']*)'|(?<value>[^\s>]+))", RegexOptions.ExplicitCapture);
-		static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 		private readonly ArticleDesc desc;
 		private readonly string postUrl;
@@ -46,7 +45,7 @@ namespace Ixrodor.Providers.Nichannel
 			this["bbs"] = boardName;
 			this["key"] = articleName;
 			// The form time is set ten minutes in the past, as Unix seconds.
-			this["time"] = ((long)(DateTime.UtcNow - TimeSpan.FromMinutes(10) - UnixEpoch).TotalSeconds).ToString();
+			this["time"] = ((long)(DateTime.UtcNow - TimeSpan.FromMinutes(10) - DateTime.UnixEpoch).TotalSeconds).ToString();
 		}
 
 		public Encoding Encoding { get; set; }

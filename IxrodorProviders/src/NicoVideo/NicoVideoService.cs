@@ -47,7 +47,7 @@ namespace Ixrodor.Providers.NicoVideo {
 		protected override bool ParseUrlImpl(Uri location, out BoardDesc? bdesc, out ArticleDesc? adesc) {
 			// Article names are "nv-" plus Unix seconds, so each open gets a fresh name; e.g.
 			// 1700000000 gives "nv-1700000000".
-			var time = "nv-" + (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+			var time = "nv-" + (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
 
 			var components = location.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 			switch (components.Length) {
@@ -79,7 +79,7 @@ namespace Ixrodor.Providers.NicoVideo {
 		/// Always offers exactly one live thread per board, named by the current time.
 		/// </summary>
 		protected override void CreateArticleMenuImpl(BoardDesc desc, ArticleMenuHandlerRaw handler) {
-			var time = "nv-" + (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+			var time = "nv-" + (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
 			var adesc = ArticleDesc.Create(ArticleKey.Parse(desc.Key.PermanentUrl + "/" + time), Domain, desc.Name, time);
 			handler(new[] { new ArticleInfo(this, adesc, "実況スレッド", -1, null) }, DateTime.UtcNow, null);
 		}
