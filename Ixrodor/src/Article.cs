@@ -246,7 +246,7 @@ namespace Ixrodor
         /// </summary>
         public bool RegisterComment(IEnumerable<Comment> archive)
         {
-            var comment = new List<Comment>();
+            var comNew = new List<Comment>();
             var comDifferent = new List<Comment>();
             bool updLastCommentNum = false;
             bool overflow = false;
@@ -265,7 +265,7 @@ namespace Ixrodor
                     else
                     {
                         this.comments[number] = com;
-                        comment.Add(com);
+                        comNew.Add(com);
                         if (number > this.lastCommentNum)
                         {
                             updLastCommentNum = true;
@@ -283,11 +283,11 @@ namespace Ixrodor
             }
             // Events run outside the comments lock so handlers can call GetComments or FindComment
             // without deadlock.
-            if (comment.Count > 0)
+            if (comNew.Count > 0)
             {
                 if (this.OnNewCommentArrived != null)
                 {
-                    foreach (var com in comment)
+                    foreach (var com in comNew)
                     {
                         this.OnNewCommentArrived(this, com);
                     }
@@ -309,7 +309,7 @@ namespace Ixrodor
                 SetOverflowed();
             }
             // True when a comment in the batch was new or differed from the stored one.
-            return comment.Count > 0 || comDifferent.Count > 0;
+            return comNew.Count > 0 || comDifferent.Count > 0;
         }
 
         public ArticleReader CreateReader(bool realtime = true)

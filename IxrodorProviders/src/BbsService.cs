@@ -90,19 +90,19 @@ namespace Ixrodor.Providers
                     if (!dic.ContainsKey (ak) && !ak.Name.StartsWith ("924" /* ad items */))
                     {
                       var ad = GetArticleDesc (desc, ak);
-                      var lastModified = HttpUtility.HtmlDecode (m.Groups["title"].Value.TrimEnd ());
-                      var title = GetUserFriendlyArticleTitle (lastModified);
+                      var originalTitle = HttpUtility.HtmlDecode (m.Groups["title"].Value.TrimEnd ());
+                      var title = GetUserFriendlyArticleTitle (originalTitle);
                       var count = int.Parse (m.Groups["num"].Value);
                       // dic records the position a new key would take in items; it is only used
                       // for the duplicate check above.
                       dic[ak] = items.Count;
                       int timestamp = 0;
-                      var lastAccessTime = default (DateTime?);
+                      var creationDate = default (DateTime?);
                       // A numeric key is read as Unix seconds, e.g. "1500000000" gives 2017-07-14
                       // 02:40:00; the DateTime has Unspecified kind.
                       if (int.TryParse (ad.Key.Name, out timestamp))
-                        lastAccessTime = new DateTime (1970, 1, 1).AddSeconds (timestamp);
-                      var aitem = new ArticleInfo (this, ad, lastModified, title, count, lastAccessTime);
+                        creationDate = new DateTime (1970, 1, 1).AddSeconds (timestamp);
+                      var aitem = new ArticleInfo (this, ad, originalTitle, title, count, creationDate);
                       if (IsProperArticleOfMenu (aitem))
                         items.Add (aitem);
                     }

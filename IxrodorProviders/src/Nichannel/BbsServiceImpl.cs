@@ -155,7 +155,7 @@ namespace Ixrodor.Providers.Nichannel
                 throw new ArgumentException(desc.WebEntityUrl.ToString());
             string uri;
             string agent = null;
-            var sp = false;
+            var gzip = false;
             // When logged in, the authenticated data path is used on every host and takes
             // precedence over the host check; the session id is URL-encoded because it goes into
             // the query string.
@@ -164,7 +164,7 @@ namespace Ixrodor.Providers.Nichannel
                 var sid = System.Web.HttpUtility.UrlEncode(MoritapoUtil.DefaultSessionId);
                 uri = string.Format("http://{0}/test/offlaw.cgi/{1}/{2}/?raw=0.0&sid={3}", host, board, thread, sid);
                 agent = MoritapoUtil.DefaultUserAgent;
-                sp = true;
+                gzip = true;
             }
             else if (host.EndsWith(".2ch.net", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -180,7 +180,7 @@ namespace Ixrodor.Providers.Nichannel
                 // If the program version is null, the agent ends in "Ixrodor/)".
                 agent = "Monazilla/1.00 (Ixrodor/" + AppVersion.ProgramVersion?.ToString() + ")";
             }
-            return new ArticleReaderImpl(new Uri(uri), Encoding, sp, agent);
+            return new ArticleReaderImpl(new Uri(uri), Encoding, gzip, agent);
         }
 
         protected override CommentType CheckCommentTypeImpl(int number, string[] body, string[] data)
