@@ -23,7 +23,7 @@ namespace Ixrodor {
                 if (factory.providers != null) return factory.providers;
                 lock (typeof(Provider)) {
                     if (factory.providers == null) {
-                        new CompositionContainer(new System.ComponentModel.Composition.Hosting.DirectoryCatalog(".", "lib*.dll")).ComposeParts(factory);
+                        new CompositionContainer(new DirectoryCatalog(".", "lib*.dll")).ComposeParts(factory);
                     }
                 }
                 return factory.providers;

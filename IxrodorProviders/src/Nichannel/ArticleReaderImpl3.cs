@@ -139,7 +139,7 @@ namespace Ixrodor.Providers.Nichannel
 			}
 			// The skip count is not sent; the request always asks for the whole thread.
 			var requestUrl = $"https://{host}.5ch.net/public/newapi/client.php?subdomain={subdomain}&board={board}&dat={dat}";
-			var request = NetUtility.CreateDefaultRequest(requestUrl.ToString() + "&rand=" + GenerateRandParameter(), false, true);
+			var request = NetUtility.CreateDefaultRequest(requestUrl + "&rand=" + GenerateRandParameter(), false, true);
 			request.Referer = readCgiUrl.ToString();
 			request.UserAgent = userAgent;
 			request.ReadWriteTimeout = 5000;
