@@ -44,7 +44,15 @@ static class Program
 
         if (adesc == null)
         {
-            var menu = owner.CreateArticleMenu(bdesc.Value);
+            ArticleMenu menu = null;
+            try
+            {
+                menu = owner.CreateArticleMenu(bdesc.Value);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+            }
             if (menu == null || !menu.HasResponse)
             {
                 Console.Error.WriteLine("The board could not be read.");

@@ -188,8 +188,9 @@ namespace Ixrodor {
                 task.Wait();
             }
 
-            // Unlike the other blocking calls, an error is dropped here; the caller sees only the
-            // returned menu, which may be null.
+            // Rethrows the callback's error, as the other blocking calls do, so a failed request is
+            // not taken for a menu without threads.
+            if (err != null) throw err;
             return menu;
         }
 

@@ -248,6 +248,8 @@ namespace Ixrodor.Tests
         public void BoardMenuRethrowsTheHandlersError()
         {
             Assert.Throws<WebException>(() => Site.Provider("super2ch").CreateBoardMenu());
+            var service = Service.ParseUrl("http://viper.2ch.sc/nothere/", out var bdesc, out _);
+            Assert.Throws<WebException>(() => service.CreateArticleMenu(bdesc.Value));
             var channels = Site.Path("jk.nicovideo.jp/api/v2_app/getchannels");
             File.Move(channels, channels + ".away");
             try
