@@ -16,7 +16,6 @@ namespace Ixrodor.Providers.BBS
 	{
 		static readonly Regex reInput = new Regex(@"<input (?<attr>[^>]+)>", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
 		static readonly Encoding SJIS = Encoding.GetEncoding("shift_jis");
-		static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1);
 		/// <summary>
 		/// Fixed order for the standard fields in the request body; any other keys are appended
 		/// after them.
@@ -39,7 +38,7 @@ namespace Ixrodor.Providers.BBS
 			formdata["bbs"] = article.Board.Name;
 			formdata["key"] = article.Key.Number;
 			// The form time is set ten minutes in the past, as Unix seconds.
-			TimeSpan ts = DateTime.UtcNow - TimeSpan.FromMinutes(10) - UnixEpoch;
+			TimeSpan ts = DateTime.UtcNow - TimeSpan.FromMinutes(10) - DateTime.UnixEpoch;
 			formdata["time"] = ((long)ts.TotalSeconds).ToString();
 			formdata["submit"] = "書き込む";
 			formdata["FROM"] = author;

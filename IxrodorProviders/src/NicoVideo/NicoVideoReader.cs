@@ -17,7 +17,6 @@ namespace Ixrodor.Providers.NicoVideo {
 	/// </summary>
 	internal class NicoVideoReader : ArticleReaderBase {
 		static readonly string[] NICOVIDEO_LINE_SPLITTER = new[] { "\r\n", "\n", "\r" };
-		static readonly DateTime UnixTimeOrigin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 		readonly ArticleDesc desc;
 		readonly Thread thread;
@@ -141,7 +140,7 @@ namespace Ixrodor.Providers.NicoVideo {
 				foreach (var packet in chats.Flush()) {
 					var comment = new Comment(
 						++readCount,
-						UnixTimeOrigin.AddSeconds(packet.Date),
+						DateTime.UnixEpoch.AddSeconds(packet.Date),
 						(packet.Body ?? "").Split(NICOVIDEO_LINE_SPLITTER, StringSplitOptions.None),
 						new[] { packet.UserId, packet.Mail },
 						CommentType.Written,
