@@ -48,7 +48,7 @@ namespace Ixrodor.Providers
                 {
                     handler(response, error, state);
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
                 return;
             }
 
@@ -92,7 +92,7 @@ namespace Ixrodor.Providers
                             if (comm == null) continue;
                             response.Add(comm);
                         }
-                        catch (FormatException ex)
+                        catch (FormatException)
                         {
                             System.Console.WriteLine("PARSE ERROR [{0}]: {1}", thisCommentNum, entry);
                         }
@@ -116,7 +116,7 @@ namespace Ixrodor.Providers
                 // request.
                 handler(response, error, state);
             }
-            catch (Exception ex_) { }
+            catch (Exception) { }
         }
 
         protected abstract System.Text.Encoding Encoding { get; }
