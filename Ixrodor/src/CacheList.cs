@@ -78,9 +78,9 @@ namespace Ixrodor {
             }
             else {
               // Lists already collected are dropped from the registry during the sweep.
-              var prev = node.Next;
+              var next = node.Next;
               instances.Remove(node);
-              node = prev;
+              node = next;
             }
           }
         }

@@ -80,10 +80,10 @@ namespace Ixrodor.Providers
           }
 
           int totalCount = comnum ?? 1;
-          var html = new StreamReader (rs, Encoding).ReadToEnd ();
+          var json = new StreamReader (rs, Encoding).ReadToEnd ();
 
           // An empty or whitespace body is reported as an IOException instead of a JSON error.
-          if (html.IsBlank())
+          if (json.IsBlank())
             throw new IOException();
 
           var jsonNodeOptions = new JsonSerializerOptions
@@ -99,10 +99,10 @@ namespace Ixrodor.Providers
             NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.WriteAsString | System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString
           };
 
-          var dic = JsonSerializer.Deserialize<Dictionary<string, JsonNode>> (html, jsonNodeOptions);
+          var dic = JsonSerializer.Deserialize<Dictionary<string, JsonNode>> (json, jsonNodeOptions);
           // Missing "total_count", "thread" or "comments" keys throw and end up as the reported
           // error.
-          var totalCountStr = dic["total_count"].GetValue<int>();
+          var serverTotalCount = dic["total_count"].GetValue<int>();
           var threadinfo = dic["thread"].AsArray();
           var comSrc = dic["comments"].AsArray();
           var threadNo = threadinfo[0].GetValue<long>();

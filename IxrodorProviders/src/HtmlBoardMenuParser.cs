@@ -35,18 +35,18 @@ namespace Ixrodor.Providers
             }
 
             List<BoardInfo> list = new List<BoardInfo>();
-            MatchCollection bs = GroupHtmlExpression.Matches(html);
-            MatchCollection ms = BoardHtmlExpression.Matches(html);
-            for (int i = 0; i < ms.Count; i++)
+            MatchCollection headings = GroupHtmlExpression.Matches(html);
+            MatchCollection links = BoardHtmlExpression.Matches(html);
+            for (int i = 0; i < links.Count; i++)
             {
-                string grp = null, url = ms[i].Groups["href"].Value.Trim(new char[] { '\"', '\'' }), nam = HttpUtility.HtmlDecode(ms[i].Groups["name"].Value.Trim());
+                string grp = null, url = links[i].Groups["href"].Value.Trim(new char[] { '\"', '\'' }), name = HttpUtility.HtmlDecode(links[i].Groups["name"].Value.Trim());
                 // Scans headings from the end to find the last one located before the link.
-                for (int g = bs.Count - 1; g >= 0; g--)
+                for (int g = headings.Count - 1; g >= 0; g--)
                 {
-                    Match b = bs[g];
-                    if (b.Index < ms[i].Index)
+                    Match heading = headings[g];
+                    if (heading.Index < links[i].Index)
                     {
-                        grp = HttpUtility.HtmlDecode(b.Groups["grpname"].Value.Trim());
+                        grp = HttpUtility.HtmlDecode(heading.Groups["grpname"].Value.Trim());
                         break;
                     }
                 }
@@ -57,7 +57,7 @@ namespace Ixrodor.Providers
                     ArticleDesc? adesc;
                     Service serv = Service.ParseUrl(url, out bdesc, out adesc);
                     if (serv != null)
-                        list.Add(new BoardInfo(serv, bdesc.Value, nam, grp));
+                        list.Add(new BoardInfo(serv, bdesc.Value, name, grp));
                 }
             }
             // Distinct relies on BoardInfo equality to drop boards listed in more than one group.

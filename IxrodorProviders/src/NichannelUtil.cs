@@ -195,11 +195,11 @@ namespace Ixrodor.Providers
 
         public static string[] ParseCommnentBody(string body)
         {
-            int a = CountSubstring(body, LINE_SEPARATOR_NEW[0]);
+            int spacedCount = CountSubstring(body, LINE_SEPARATOR_NEW[0]);
             string[] split;
             // When every "<br>" appears as " <br> ", the spaced separator is used so line text
             // keeps no padding; otherwise the bare one is used.
-            if (CountSubstring(body, LINE_SEPARATOR_OLD[0]) == a)
+            if (CountSubstring(body, LINE_SEPARATOR_OLD[0]) == spacedCount)
             {
                 // 並列時は新セパレータを優先する
                 split = body.Split(LINE_SEPARATOR_NEW, StringSplitOptions.None);

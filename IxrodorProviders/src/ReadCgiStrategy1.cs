@@ -155,7 +155,7 @@ namespace Ixrodor.Providers {
 
         int number;
         // Numbers may end with spaces or colons, e.g. "12 :" parses as 12.
-        if (!int.TryParse(strNum.TrimEnd(TAILING_CHARS_OF_NUMBER), out number)) continue;
+        if (!int.TryParse(strNum.TrimEnd(TRAILING_CHARS_OF_NUMBER), out number)) continue;
 
         yield return new PostData(number, author, strDateTime, message);
 
@@ -166,7 +166,7 @@ namespace Ixrodor.Providers {
 
     #region Read Strategy 3
 
-    static string ReplaceTagExcepBR(Match m) {
+    static string ReplaceTagExceptBR(Match m) {
       if (string.Equals(m.Value, "<br>", StringComparison.OrdinalIgnoreCase)) {
         return m.Value;
       }
@@ -177,9 +177,9 @@ namespace Ixrodor.Providers {
       @"<[^>]+>",
       RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    static readonly char[] TAILING_CHARS_OF_NUMBER = new[] { ' ', ':' };
+    static readonly char[] TRAILING_CHARS_OF_NUMBER = new[] { ' ', ':' };
 
-    static readonly MatchEvaluator replTag = new MatchEvaluator(ReplaceTagExcepBR);
+    static readonly MatchEvaluator replTag = new MatchEvaluator(ReplaceTagExceptBR);
 
     /// <summary>
     /// Same scan as ExtractPosts2, but the number, name and date sit in spans; the uid, when
@@ -210,7 +210,7 @@ namespace Ixrodor.Providers {
         if (string.IsNullOrEmpty(message)) continue;
 
         int number;
-        if (!int.TryParse(strNum.TrimEnd(TAILING_CHARS_OF_NUMBER), out number)) continue;
+        if (!int.TryParse(strNum.TrimEnd(TRAILING_CHARS_OF_NUMBER), out number)) continue;
 
         // Strips every tag from the message except a literal <br>, which is kept as the line
         // break.

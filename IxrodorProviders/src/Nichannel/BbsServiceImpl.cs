@@ -76,23 +76,23 @@ namespace Ixrodor.Providers.Nichannel
             // Leading and trailing slashes are trimmed first, so "/board/" and "/board" both give
             // one segment. Example: "/test/read.cgi/news/123/" splits into 4 segments, board
             // "news", thread "123"; a fifth segment such as a post range is ignored.
-            var aa = location.AbsolutePath.Trim('/').Split('/');
-            switch (aa.Length)
+            var segments = location.AbsolutePath.Trim('/').Split('/');
+            switch (segments.Length)
             {
                 case 1:
-                    boardName = aa[0];
+                    boardName = segments[0];
                     articleName = null;
                     break;
 
                 case 2:
-                    boardName = aa[0];
-                    articleName = aa[1];
+                    boardName = segments[0];
+                    articleName = segments[1];
                     break;
 
                 case 4:
                 case 5:
-                    boardName = aa[2];
-                    articleName = aa[3];
+                    boardName = segments[2];
+                    articleName = segments[3];
                     break;
 
                 // Any other segment count, including three, is rejected; all outputs are set to
