@@ -136,7 +136,7 @@ namespace Ixrodor
                     // plain rate. Example: count 10 then 40, 3 minutes apart, gives 10 per minute.
                     var timeInterval = steps[0].time - steps[steps.Length - 1].time;
                     var sigma = steps.Length - 1;
-                    var weightedSum = (double)0;
+                    var weightedSum = 0d;
 
                     for (var i = 0; i < steps.Length - 1; i++)
                     {
@@ -164,7 +164,7 @@ namespace Ixrodor
 
                     var timeInterval = list[0].Timestamp - ainfo.CreationDate.Value;
 
-                    result[ainfo] = (double)ainfo.CommentCount / Math.Max(1, timeInterval.TotalMinutes);
+                    result[ainfo] = ainfo.CommentCount / Math.Max(1, timeInterval.TotalMinutes);
                 }
             }
 

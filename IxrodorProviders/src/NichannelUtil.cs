@@ -190,7 +190,7 @@ namespace Ixrodor.Providers
                 title = fields[4];
 
             string[] data = new string[] { fields[0], fields[1], fields[2], title };
-            return new Comment(number, time.Value, body.ToArray(), data, type, responseUtcTime);
+            return new Comment(number, time.Value, body, data, type, responseUtcTime);
         }
 
         public static string[] ParseCommnentBody(string body)
