@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
- 
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Ixrodor
 {
@@ -81,31 +78,12 @@ namespace Ixrodor
         {
             CommentArchive archive = null;
             Exception error = null;
-            using (var signal = new ManualResetEvent(false))
-            using (var t = Task.Factory.StartNew(() =>
+            Utility.WaitForCallback(done => GetNewComments<int>((result, error_, state) =>
             {
-                try
-                {
-                    GetNewComments<int>((result, error_, state) =>
-                    {
-                        archive = result;
-                        error = error_;
-                        signal.Set();
-                    }, 0);
-                }
-                catch (Exception ex)
-                {
-                    // A fetch that throws before its callback is reported as the callback's error.
-                    error = ex;
-                    signal.Set();
-                }
-            }, TaskCreationOptions.LongRunning))
-            {
-                // Waits for the callback signal first, then for the task, so both handles stay
-                // alive until the callback has run.
-                signal.WaitOne();
-                t.Wait();
-            }
+                archive = result;
+                error = error_;
+                done();
+            }, 0));
             if (error != null)
             {
                 throw error;

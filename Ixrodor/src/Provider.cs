@@ -1,8 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Ixrodor {
     public delegate void BoardMenuHandler(BoardInfo[] menu, Exception error);
@@ -40,26 +38,11 @@ namespace Ixrodor {
             BoardInfo[]  result = null;
             Exception    ex     = null;
 
-            using (var signal = new ManualResetEvent(false))
-            using (var task = Task.Factory.StartNew(delegate {
-                try {
-                    CreateBoardMenuImpl(delegate (BoardInfo[] menu, Exception error) {
-                        result = menu;
-                        ex     = error;
-                        signal.Set();
-                    });
-                }
-                catch (Exception error) {
-                    // An implementation that throws before its callback is reported as its error.
-                    ex = error;
-                    signal.Set();
-                }
-            }, TaskCreationOptions.LongRunning)) {
-                // Waits for the callback, not just the task, because the implementation may finish
-                // its work and call back on another thread.
-                signal.WaitOne();
-                task.Wait();
-            }
+            Utility.WaitForCallback(done => CreateBoardMenuImpl(delegate (BoardInfo[] menu, Exception error) {
+                result = menu;
+                ex     = error;
+                done();
+            }));
 
             // The error from the callback is rethrown here, so this overload reports failure by
             // exception rather than by a null result.

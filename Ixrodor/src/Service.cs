@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Collections.Generic;
 
 namespace Ixrodor {
@@ -169,24 +167,11 @@ namespace Ixrodor {
             ArticleMenu  menu = null;
             Exception    err  = null;
 
-            using (var signal = new ManualResetEvent(false))
-            using (var task = Task.Factory.StartNew(delegate {
-                try {
-                    CreateArticleMenu(desc, delegate (ArticleMenu result, Exception error) {
-                        menu = result;
-                        err  = error;
-                        signal.Set();
-                    });
-                }
-                catch (Exception error) {
-                    // An implementation that throws before its callback is reported as its error.
-                    err = error;
-                    signal.Set();
-                }
-            }, TaskCreationOptions.LongRunning)) {
-                signal.WaitOne();
-                task.Wait();
-            }
+            Utility.WaitForCallback(done => CreateArticleMenu(desc, delegate (ArticleMenu result, Exception error) {
+                menu = result;
+                err  = error;
+                done();
+            }));
 
             // Rethrows the callback's error, as the other blocking calls do, so a failed request is
             // not taken for a menu without threads.
@@ -199,25 +184,12 @@ namespace Ixrodor {
             ArticleInfo[] menu = null;
             Exception err  = null;
 
-            using (var signal = new ManualResetEvent(false))
-            using (var task = Task.Factory.StartNew(delegate {
-                try {
-                    CreateArticleMenuImpl(desc, delegate (ArticleInfo[] result, DateTime? srvtime, Exception error) {
-                        menu = result;
-                        st   = srvtime;
-                        err  = error;
-                        signal.Set();
-                    });
-                }
-                catch (Exception error) {
-                    // An implementation that throws before its callback is reported as its error.
-                    err = error;
-                    signal.Set();
-                }
-            }, TaskCreationOptions.LongRunning)) {
-                signal.WaitOne();
-                task.Wait();
-            }
+            Utility.WaitForCallback(done => CreateArticleMenuImpl(desc, delegate (ArticleInfo[] result, DateTime? srvtime, Exception error) {
+                menu = result;
+                st   = srvtime;
+                err  = error;
+                done();
+            }));
 
             // Rethrows the callback's error so the caller sees the failure instead of a null menu.
             if (err != null) throw err;

@@ -4,6 +4,7 @@ namespace Ixrodor {
   using System.Collections.Generic;
   using System.Linq;
   using System.Threading;
+  using System.Threading.Tasks;
   using System.IO;
   using System.Globalization;
 
@@ -123,6 +124,29 @@ namespace Ixrodor {
       // same lock.
       if (locker == null) handle.Close();
       else lock (locker) handle.Close();
+    }
+
+    /// <summary>
+    /// Runs start on its own thread and waits until it calls back through the action it is given.
+    /// Waits for the callback, not just the thread, because start may finish its work and call
+    /// back on another thread. A start that throws instead is rethrown here.
+    /// </summary>
+    internal static void WaitForCallback(Action<Action> start) {
+      Exception thrown = null;
+      using (var signal = new ManualResetEvent(false))
+      using (var task = Task.Factory.StartNew(delegate {
+        try {
+          start(() => signal.Set());
+        }
+        catch (Exception error) {
+          thrown = error;
+          signal.Set();
+        }
+      }, TaskCreationOptions.LongRunning)) {
+        signal.WaitOne();
+        task.Wait();
+      }
+      if (thrown != null) throw thrown;
     }
 
     public static void WriteBytes(this Stream stream, byte[] data) {
